@@ -1,0 +1,257 @@
+using NDream.AirConsole;
+using Newtonsoft.Json.Linq;
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine;
+
+[AddComponentMenu("Goroons/Hero Manager")]
+public class HeroManager : MonoBehaviour
+{
+    void Start()
+    {
+        if (AirConsole.instance != null)
+        {
+            AirConsole.instance.onConnect += OnConnect;
+            AirConsole.instance.onMessage += OnMessage;
+            AirConsole.instance.onDisconnect += OnDisconnect;
+            AirConsole.instance.onPremium += OnPremium;
+        }
+        Instantiate(Resources.Load("CanvasFade"));
+        // Short delay before claiming slots for phones that are already connected.
+        StartCoroutine(SetPlayers(0.1f));
+        SetPlayersView("view-3");
+    }
+
+    /// <summary>
+    /// We try to give a device the next available playerToken that is unused.
+    /// </summary>
+    /// <param name="device_id"></param>
+    void OnConnect(int device_id = 0)
+    {
+        // After the object is destroyed this handler adds itself back and does nothing else.
+        if (this == null)
+        {
+            AirConsole.instance.onConnect += OnConnect;
+            return;
+        }
+
+        // -1 clears the active player list, so slots come only from the MainMenu fields.
+        AirConsole.instance.SetActivePlayers(-1);
+        // Fills the first empty slot (below 0) or the slot this device already has; a repeat call
+        // gives the same slot.
+        if (MainMenu.playerOne < 0 || MainMenu.playerOne == device_id) // checks if playerOne is
+        {
+            MainMenu.playerOne = device_id;                                      // not set or dc`ed
+            co<int, string, string> data = new co<int, string, string>(device_id, "1", "view-3");
+            AirConsole.instance.SetCustomDeviceState(data);
+        }
+        else if (MainMenu.playerTwo < 0 || MainMenu.playerTwo == device_id)
+        {
+            MainMenu.playerTwo = device_id;
+            co<int, string, string> data = new co<int, string, string>(device_id, "2", "view-3");
+            AirConsole.instance.SetCustomDeviceState(data);
+        }
+        else if (MainMenu.playerThree < 0 || MainMenu.playerThree == device_id)
+        {
+            MainMenu.playerThree = device_id;
+            co<int, string, string> data = new co<int, string, string>(device_id, "3", "view-3");
+            AirConsole.instance.SetCustomDeviceState(data);
+        }
+        else if (MainMenu.playerFour < 0 || MainMenu.playerFour == device_id)
+        {
+            MainMenu.playerFour = device_id;
+            co<int, string, string> data = new co<int, string, string>(device_id, "4", "view-3");
+            AirConsole.instance.SetCustomDeviceState(data);
+        }
+        else // 5th player entered
+        {
+            // With all four slots full, the phone gets the spectator view.
+            cp<int, string, string> data = new cp<int, string, string>(device_id, "True", "view-7");
+            AirConsole.instance.SetCustomDeviceState(data);
+        }
+    }
+
+    /// <summary>
+    /// This is when someone leaves the game. We check if they had a playerToken,
+    /// and if so, we want to make the playerToken available again for someone else
+    /// </summary>
+    /// <param name="device_id"></param>
+    void OnDisconnect(int device_id)
+    {
+        if (this == null)
+        {
+            AirConsole.instance.onDisconnect += OnDisconnect;
+            return;
+        }
+
+        if (device_id == MainMenu.playerOne)
+        {
+            foreach (int device_id2 in AirConsole.instance.GetControllerDeviceIds())
+            {
+                // Passes the free slot to a connected phone that has no slot yet.
+                if (device_id2 != MainMenu.playerTwo && device_id2 != MainMenu.playerThree && device_id2 != MainMenu.playerFour && device_id2 != device_id)
+                {
+                    MainMenu.playerOne = device_id2;
+                    // OnConnect may give that phone a lower empty slot first; the state sent below
+                    // still says this slot.
+                    OnConnect(device_id2);
+                    co<int, string, string> data = new co<int, string, string>(device_id2, "1", "view-3");
+                    AirConsole.instance.SetCustomDeviceState(data);
+                    return;
+                }
+            }
+            // No spare phone, so the slot is marked free with -1.
+            MainMenu.playerOne = -1;
+        }
+        else if (device_id == MainMenu.playerTwo)
+        {
+            foreach (int device_id2 in AirConsole.instance.GetControllerDeviceIds())
+            {
+                if (device_id2 != MainMenu.playerOne && device_id2 != MainMenu.playerThree && device_id2 != MainMenu.playerFour && device_id2 != device_id)
+                {
+                    MainMenu.playerTwo = device_id2;
+                    OnConnect(device_id2);
+                    co<int, string, string> data = new co<int, string, string>(device_id2, "2", "view-3");
+                    AirConsole.instance.SetCustomDeviceState(data);
+                    return;
+                }
+            }
+            MainMenu.playerTwo = -1;
+        }
+        else if (device_id == MainMenu.playerThree)
+        {
+            foreach (int device_id2 in AirConsole.instance.GetControllerDeviceIds())
+            {
+                if (device_id2 != MainMenu.playerOne && device_id2 != MainMenu.playerTwo && device_id2 != MainMenu.playerFour && device_id2 != device_id)
+                {
+                    MainMenu.playerThree = device_id2;
+                    OnConnect(device_id2);
+                    co<int, string, string> data = new co<int, string, string>(device_id2, "3", "view-3");
+                    AirConsole.instance.SetCustomDeviceState(data);
+                    return;
+                }
+            }
+            MainMenu.playerThree = -1;
+        }
+        else if (device_id == MainMenu.playerFour)
+        {
+            foreach (int device_id2 in AirConsole.instance.GetControllerDeviceIds())
+            {
+                if (device_id2 != MainMenu.playerOne && device_id2 != MainMenu.playerTwo && device_id2 != MainMenu.playerThree && device_id2 != device_id)
+                {
+                    MainMenu.playerFour = device_id2;
+                    OnConnect(device_id2);
+                    co<int, string, string> data = new co<int, string, string>(device_id2, "4", "view-3");
+                    AirConsole.instance.SetCustomDeviceState(data);
+                    return;
+                }
+            }
+            MainMenu.playerFour = -1;
+        }
+    }
+
+    private void OnDestroy()
+    {
+        if (AirConsole.instance != null)
+        {
+            AirConsole.instance.onConnect -= OnConnect;
+            AirConsole.instance.onMessage -= OnMessage;
+            AirConsole.instance.onDisconnect -= OnDisconnect;
+            AirConsole.instance.onPremium -= OnPremium;
+        }
+    }
+
+    IEnumerator SetPlayers(float time)
+    {
+        yield return new WaitForSeconds(time);
+        if (AirConsole.instance != null && AirConsole.instance.IsAirConsoleUnityPluginReady()
+            && AirConsole.instance.GetControllerDeviceIds().Count > 0)
+        {
+            foreach (int device_id in AirConsole.instance.GetControllerDeviceIds())
+            {
+                OnConnect(device_id);
+            }
+        }
+    }
+
+    public void SetPlayersView(string viewName)
+    {
+        if (AirConsole.instance != null && AirConsole.instance.IsAirConsoleUnityPluginReady()
+            && AirConsole.instance.GetControllerDeviceIds().Count > 0)
+        {
+            foreach (int device_id in AirConsole.instance.GetControllerDeviceIds())
+            {
+                if (MainMenu.playerOne == device_id)
+                {
+                    cr<int, string, bool, string> data = new cr<int, string, bool, string>(device_id, "1",
+                        (AirConsole.instance.GetControllerDeviceIds().Count > 3), viewName);
+                    AirConsole.instance.SetCustomDeviceState(data);
+                }
+                else if (MainMenu.playerTwo == device_id)
+                {
+                    cr<int, string, bool, string> data = new cr<int, string, bool, string>(device_id, "2",
+                        (AirConsole.instance.GetControllerDeviceIds().Count > 3), viewName);
+                    AirConsole.instance.SetCustomDeviceState(data);
+                }
+                else if (MainMenu.playerThree == device_id)
+                {
+                    cr<int, string, bool, string> data = new cr<int, string, bool, string>(device_id, "3",
+                        (AirConsole.instance.GetControllerDeviceIds().Count > 3), viewName);
+                    AirConsole.instance.SetCustomDeviceState(data);
+                }
+                else if (MainMenu.playerFour == device_id)
+                {
+                    cr<int, string, bool, string> data = new cr<int, string, bool, string>(device_id, "4",
+                        (AirConsole.instance.GetControllerDeviceIds().Count > 3), viewName);
+                    AirConsole.instance.SetCustomDeviceState(data);
+                }
+                else // 5th player entered
+                {
+                    cp<int, string, string> data = new cp<int, string, string>(device_id, "True", "view-7");
+                    AirConsole.instance.SetCustomDeviceState(data);
+                }
+            }
+        }
+    }
+
+    void OnPremium(int device_id)
+    {
+        // Buying premium goes straight into level 21.
+        string levelName = "Level 21";
+        string viewName = "view-0";
+        SetPlayersView(viewName);
+        GameObject.Find("CanvasFade").GetComponent<TransitionManager>().FadeOut(levelName, -1, 0.5f);
+    }
+
+    void OnMessage(int device_id, JToken data)
+    {
+        // Messages from phones without a slot are only logged.
+        if (device_id != MainMenu.playerOne && device_id != MainMenu.playerTwo 
+            && device_id != MainMenu.playerThree && device_id != MainMenu.playerFour)
+        {
+            Debug.Log("Spectator action: " + device_id);
+        }
+        else if (device_id != -1 && data != null && data["data"] != null)
+        {
+            string message = (string)data["data"]["button"];
+
+            if (device_id == MainMenu.playerOne || device_id == MainMenu.playerTwo 
+                || device_id == MainMenu.playerThree || device_id == MainMenu.playerFour)
+            {
+                if (message == "skip")
+                {
+                    string levelName = "Cover";
+                    string viewName = "view-18";
+                    // If any phone has premium, skipping goes to level 21 and not the cover.
+                    if (AirConsole.instance.GetPremiumDeviceIds().Count > 0)
+                    {
+                        viewName = "view-0";
+                        levelName = "Level 21";
+                    }
+                    SetPlayersView(viewName);
+                    GameObject.Find("CanvasFade").GetComponent<TransitionManager>().FadeOut(levelName, -1, 0.5f);
+                }
+            }
+        }
+    }
+}
