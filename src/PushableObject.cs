@@ -502,7 +502,7 @@ public class PushableObject : MonoBehaviour
             {
                 stack += 1;
 
-                if (h.State != PlayerMovement.MorphState.None && h.LastDirection == pM.LastDirection)
+                if (h.State != PlayerMovement.MorphState.Inactive && h.LastDirection == pM.LastDirection)
                 {
                     pushableStack += 1;
                 }
@@ -624,7 +624,7 @@ public class PushableObject : MonoBehaviour
                         PlayerMovement p = hit.transform.GetComponent<PlayerMovement>();
                         Transformation t = hit.transform.GetComponent<Transformation>();
 
-                        if (p.State != PlayerMovement.MorphState.None && t.MorphMode == Transformation.MorphModes.Push)
+                        if (p.State != PlayerMovement.MorphState.Inactive && t.MorphMode == Transformation.MorphModes.Push)
                         {
                             // Every transformed pusher in the line steps along with the crate over
                             // the same duration.

@@ -123,7 +123,7 @@ public class Transformation : MonoBehaviour
 	/// Performs the transformation and switches the necessary assets.
 	/// </summary>
 	/// <param name="change">If set to <c>true</c> change mode at the end.</param>
-	public void TransformNow(bool change)
+	public void TransformNow(bool change = false)
 	{
 		MorphModes currentMorphMode = morphMode;
 		if (change == false) {

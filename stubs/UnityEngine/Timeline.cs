@@ -1,0 +1,105 @@
+// Stand-ins for Unity's Playables and Timeline types that the camera track uses: a graph with a
+// reference resolver, script playables with an input count, tracks with clips, and the track attributes.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.Playables
+{
+    public interface IExposedPropertyTable
+    {
+        Object GetReferenceValue(string id, out bool idValid);
+    }
+
+    public struct ExposedReference<T> where T : Object
+    {
+        public string exposedName;
+        public Object defaultValue;
+
+        public T Resolve(IExposedPropertyTable resolver)
+        {
+            if (resolver != null)
+            {
+                Object value = resolver.GetReferenceValue(exposedName, out bool valid);
+                if (valid) return value as T;
+            }
+            return defaultValue as T;
+        }
+    }
+
+    public struct PlayableGraph
+    {
+        IExposedPropertyTable resolver;
+        public static PlayableGraph Create() { return new PlayableGraph(); }
+        public IExposedPropertyTable GetResolver() { return resolver; }
+        public void SetResolver(IExposedPropertyTable value) { resolver = value; }
+    }
+
+    internal class PlayableHandle
+    {
+        internal int inputCount;
+        internal object behaviour;
+    }
+
+    public struct Playable
+    {
+        internal PlayableHandle handle;
+        public int GetInputCount() { return handle.inputCount; }
+    }
+
+    public class PlayableBehaviour { }
+
+    public class PlayableAsset : Object { }
+
+    public struct ScriptPlayable<T> where T : PlayableBehaviour, new()
+    {
+        PlayableHandle handle;
+
+        public static ScriptPlayable<T> Create(PlayableGraph graph, int inputCount = 0)
+        {
+            return new ScriptPlayable<T> { handle = new PlayableHandle { inputCount = inputCount, behaviour = new T() } };
+        }
+
+        public T GetBehaviour() { return (T)handle.behaviour; }
+        public void SetInputCount(int value) { handle.inputCount = value; }
+        public static implicit operator Playable(ScriptPlayable<T> playable) { return new Playable { handle = playable.handle }; }
+    }
+}
+
+namespace UnityEngine.Timeline
+{
+    using UnityEngine.Playables;
+
+    public class TimelineClip
+    {
+        public Object asset { get; set; }
+        public string displayName { get; set; }
+    }
+
+    public abstract class TrackAsset : PlayableAsset
+    {
+        readonly List<TimelineClip> clips = new List<TimelineClip>();
+
+        public IEnumerable<TimelineClip> GetClips() { return clips; }
+
+        public TimelineClip CreateClip<T>() where T : PlayableAsset, new()
+        {
+            var clip = new TimelineClip { asset = new T(), displayName = typeof(T).Name };
+            clips.Add(clip);
+            return clip;
+        }
+
+        public virtual Playable CreateTrackMixer(PlayableGraph graph, GameObject go, int inputCount)
+        {
+            return ScriptPlayable<PlayableBehaviour>.Create(graph, inputCount);
+        }
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class TrackClipTypeAttribute : Attribute { public TrackClipTypeAttribute(Type clipClass) { } }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class TrackBindingTypeAttribute : Attribute { public TrackBindingTypeAttribute(Type type) { } }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class TrackColorAttribute : Attribute { public TrackColorAttribute(float r, float g, float b) { } }
+}
