@@ -26,12 +26,10 @@ namespace UnityEngine.Playables
         }
     }
 
+    /// <summary>A graph outside a director: it has no table of exposed references.</summary>
     public struct PlayableGraph
     {
-        IExposedPropertyTable resolver;
-        public static PlayableGraph Create() { return new PlayableGraph(); }
-        public IExposedPropertyTable GetResolver() { return resolver; }
-        public void SetResolver(IExposedPropertyTable value) { resolver = value; }
+        public IExposedPropertyTable GetResolver() { return null; }
     }
 
     internal class PlayableHandle
