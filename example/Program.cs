@@ -60,7 +60,7 @@ public static class Program
             Console.WriteLine(string.Format(System.Globalization.CultureInfo.InvariantCulture,
                 "  {0} at ({1:0.##}, {2:0.##}) {3}, phone {4}{5}", player.name, p.x, p.y,
                 player.GetComponent<Transformation>().MorphMode, player.GetComponent<PlayerInput>().GetACID(),
-                player.AtLevelExit ? ", at the exit" : ""));
+                player.AtLevelExit ? ", at the exit" : "") + (player.IsDead ? ", stopped" : ""));
         }
     }
 }

@@ -115,7 +115,7 @@ namespace UnityEngine
 
         internal static void Awaken(Component c)
         {
-            if (pendingAwake != null) pendingAwake.Add(c);
+            if (pendingAwake != null) { if (!pendingAwake.Contains(c)) pendingAwake.Add(c); }
             else AwakeComponent(c);
         }
 

@@ -58,7 +58,7 @@ namespace UnityEngine
                 if (!go.activeInHierarchy) continue;
                 if (go is T t) found.Add(t);
                 foreach (Component c in go.components)
-                    if (c is T ct && (!(c is Behaviour b) || b.enabled)) found.Add(ct);
+                    if (c is T ct && !c.destroyed) found.Add(ct);
             }
             return found.ToArray();
         }
