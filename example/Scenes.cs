@@ -45,8 +45,10 @@ public static class Scenes
     {
         LevelCamera();
         for (int x = -1; x <= 9; x++) Block(x, 0);
-        Character("Player 1", 1, 1);
-        Character("Player 2", 2, 1);
+        // Characters stand under a parent: climbing onto one reads the parent of what is climbed.
+        var characters = new GameObject("Characters").transform;
+        Character("Player 1", 1, 1).transform.SetParent(characters);
+        Character("Player 2", 2, 1).transform.SetParent(characters);
         Door(6, 1);
         new GameObject("Exit Manager").AddComponent<ExitManager>();
     }
