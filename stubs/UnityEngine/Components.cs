@@ -165,17 +165,17 @@ namespace UnityEngine.Playables
 {
     public class PlayableDirector : Behaviour
     {
-        bool playing;
+        // Not a MonoBehaviour, so no Update reaches it: the time is read off the game clock since Play.
         double current;
+        float playStart = -1;
 
         /// <summary>Length of the timeline; the host sets it, as the timeline asset would.</summary>
         public double duration { get; set; }
-        public double time { get { return current; } set { current = value; } }
-        public void Play() { playing = true; }
-
-        void Update()
+        public double time
         {
-            if (playing) current = Math.Min(duration, current + Time.deltaTime);
+            get { return playStart < 0 ? current : Math.Min(duration, current + Time.time - playStart); }
+            set { current = value; if (playStart >= 0) playStart = Time.time; }
         }
+        public void Play() { if (playStart < 0) playStart = Time.time; }
     }
 }
