@@ -13,7 +13,6 @@ namespace UnityEngine
         static Dictionary<string, int> names;
         int mask;
 
-        public int value { get { return mask; } set { mask = value; } }
         public static implicit operator int(LayerMask m) { return m.mask; }
         public static implicit operator LayerMask(int m) { return new LayerMask { mask = m }; }
 
