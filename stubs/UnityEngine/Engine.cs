@@ -10,7 +10,7 @@ namespace UnityEngine
 {
     public static class Engine
     {
-        public const float FrameTime = 1f / 60f;
+        const float FrameTime = 1f / 60f;
         const float FixedStep = 0.02f;
 
         static readonly List<GameObject> objects = new List<GameObject>();
@@ -90,6 +90,7 @@ namespace UnityEngine
             endOfFrame = false;
             foreach (var d in destroys.ToList())
                 if (d.time <= Time.time) { destroys.Remove(d); DestroyNow(d.target); }
+            objects.RemoveAll(o => o.destroyed);
             LoadQueuedScene();
         }
 

@@ -207,8 +207,6 @@ namespace UnityEngine
             return cache[(type, name)] = m;
         }
 
-        internal static bool Has(MonoBehaviour mb, string name) { return Find(mb.GetType(), name) != null; }
-
         internal static void Call(MonoBehaviour mb, string name)
         {
             MethodInfo m = Find(mb.GetType(), name);

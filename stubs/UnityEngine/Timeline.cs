@@ -35,7 +35,6 @@ namespace UnityEngine.Playables
     internal class PlayableHandle
     {
         internal int inputCount;
-        internal object behaviour;
     }
 
     public struct Playable
@@ -54,10 +53,9 @@ namespace UnityEngine.Playables
 
         public static ScriptPlayable<T> Create(PlayableGraph graph, int inputCount = 0)
         {
-            return new ScriptPlayable<T> { handle = new PlayableHandle { inputCount = inputCount, behaviour = new T() } };
+            return new ScriptPlayable<T> { handle = new PlayableHandle { inputCount = inputCount } };
         }
 
-        public T GetBehaviour() { return (T)handle.behaviour; }
         public void SetInputCount(int value) { handle.inputCount = value; }
         public static implicit operator Playable(ScriptPlayable<T> playable) { return new Playable { handle = playable.handle }; }
     }
@@ -86,10 +84,7 @@ namespace UnityEngine.Timeline
             return clip;
         }
 
-        public virtual Playable CreateTrackMixer(PlayableGraph graph, GameObject go, int inputCount)
-        {
-            return ScriptPlayable<PlayableBehaviour>.Create(graph, inputCount);
-        }
+        public abstract Playable CreateTrackMixer(PlayableGraph graph, GameObject go, int inputCount);
     }
 
     [AttributeUsage(AttributeTargets.Class)]
