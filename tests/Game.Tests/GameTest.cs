@@ -1,4 +1,6 @@
 using System;
+using NDream.AirConsole;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 
 /// <summary>
@@ -19,4 +21,18 @@ public abstract class GameTest : IDisposable
     }
 
     public void Dispose() { Engine.Reset(); }
+
+    /// <summary>Phone presses (or lets go of) a controller element.</summary>
+    protected static void Press(int phone, string element, bool pressed = true)
+    {
+        AirConsole.instance.Deliver(phone, new JObject { ["element"] = element, ["data"] = new JObject { ["pressed"] = pressed } });
+    }
+
+    /// <summary>A spike trap: tag Trap on the Spike layer.</summary>
+    protected static void Spike(float x, float y)
+    {
+        var spike = new GameObject("Spike") { tag = "Trap", layer = LayerMask.NameToLayer("Spike") };
+        spike.transform.position = new Vector3(x, y, 0);
+        spike.AddComponent<BoxCollider2D>();
+    }
 }

@@ -35,11 +35,6 @@ public class HazardTests : GameTest
         Engine.Run(0.2f);
     }
 
-    static void Phone(int id, string element, bool pressed = true)
-    {
-        AirConsole.instance.Deliver(id, JToken.FromObject(new { element, data = new { pressed } }));
-    }
-
     static Vector3 At(string name) { return GameObject.Find(name).transform.position; }
 
     /// <summary>A platform whose left cell is x: pivot on its left edge, x scale = size, and a thin
@@ -85,19 +80,19 @@ public class HazardTests : GameTest
     public void Job22_WeightPlatform_SinksUnderItsSizeInWeights_RisesWhenTheyLeave()
     {
         var platform = PlatformLevel();
-        Phone(2, "btnRight");
+        Press(2, "btnRight");
         Engine.Run(0.5f);
-        Phone(2, "btnRight", false);
-        Phone(1, "btnMorph");
-        Phone(1, "btnRight");
+        Press(2, "btnRight", false);
+        Press(1, "btnMorph");
+        Press(1, "btnRight");
         Engine.Run(0.5f);
-        Phone(1, "btnRight", false);
+        Press(1, "btnRight", false);
         Engine.Run(1f);
         Assert.Equal(1, platform.position.y);
         Assert.Equal(new Vector3(3, 2, 0), At("Player 1"));
         Assert.Equal(new Vector3(4, 2, 0), At("Player 2"));
-        Phone(1, "btnRight");
-        Phone(2, "btnRight");
+        Press(1, "btnRight");
+        Press(2, "btnRight");
         Engine.Run(0.3f);
         Assert.Equal(1, platform.position.y);
         Engine.Run(1.5f);
@@ -109,19 +104,19 @@ public class HazardTests : GameTest
     public void Job22_WeightPlatform_CountsWeightsStandingOnIt_HaltsAtAWholeHeightWhenOneLeavesWeight()
     {
         var platform = PlatformLevel();
-        Phone(2, "btnRight");
+        Press(2, "btnRight");
         Engine.Run(0.5f);
-        Phone(2, "btnRight", false);
+        Press(2, "btnRight", false);
         Engine.Run(0.5f);
         Assert.Equal(3, platform.position.y); // one Weight on it, one light character in the level
-        Phone(1, "btnMorph");
+        Press(1, "btnMorph");
         Engine.Run(0.5f);
         Assert.Equal(3, platform.position.y); // two Weights in the level, still one on it
-        Phone(1, "btnRight");
+        Press(1, "btnRight");
         for (int i = 0; i < 60 && platform.position.y > 2.7f; i++) Engine.Frame();
-        Phone(1, "btnRight", false);
+        Press(1, "btnRight", false);
         Assert.InRange(platform.position.y, 2.1f, 2.7f);
-        Phone(1, "btnMorph"); // Weight -> Bridge: one Weight short, it halts at the next whole height
+        Press(1, "btnMorph"); // Weight -> Bridge: one Weight short, it halts at the next whole height
         Engine.Run(1f);
         Assert.Equal(2, platform.position.y);
         Assert.Equal(new Vector3(4, 3, 0), At("Player 2"));
@@ -422,13 +417,6 @@ public class HazardTests : GameTest
     }
 
     // ---- 29 shadows ----
-
-    static void Spike(float x, float y)
-    {
-        var spike = new GameObject("Spike") { tag = "Trap", layer = LayerMask.NameToLayer("Spike") };
-        spike.transform.position = new Vector3(x, y, 0);
-        spike.AddComponent<BoxCollider2D>();
-    }
 
     [Fact]
     public void Job29_Shadow_SitsOnTheSurfaceBelow_FadesWithHeight_MorphAndDeathScaleIt()

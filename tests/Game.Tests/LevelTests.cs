@@ -47,17 +47,12 @@ public class LevelTests : GameTest
     static float X(int n) { return GameObject.Find("Player " + n).transform.position.x; }
     static string Scene() { return SceneManager.GetActiveScene().name; }
 
-    static JObject Msg(string element, bool pressed = true)
-    {
-        return new JObject { ["element"] = element, ["data"] = new JObject { ["pressed"] = pressed } };
-    }
-
     /// <summary>Holds a phone's button for the given number of steps (0.2 s each), then lets go.</summary>
     static void Walk(AirConsole ac, int phone, string button, int steps)
     {
-        ac.Deliver(phone, Msg(button));
+        Press(phone, button);
         Engine.Run(steps * 0.2f - 0.1f);
-        ac.Deliver(phone, Msg(button, false));
+        Press(phone, button, false);
         Engine.Run(0.2f);
     }
 
@@ -77,13 +72,6 @@ public class LevelTests : GameTest
         Engine.Frame();
         ac.onPersistentDataLoaded -= read;
         return data;
-    }
-
-    static void Trap(float x)
-    {
-        var trap = new GameObject("Spikes") { tag = "Trap", layer = LayerMask.NameToLayer("Spike") };
-        trap.transform.position = new Vector3(x, 1, 0);
-        trap.AddComponent<BoxCollider2D>();
     }
 
     static void Wind(float x)
@@ -148,7 +136,7 @@ public class LevelTests : GameTest
     public void Job13_Switch_MovesControlToTheNextFreeCharacter()
     {
         var ac = Boot("Level 1", () => Floor(6, ("Player 1", 1), ("Player 2", 2), ("Player 3", 3)), 1);
-        ac.Deliver(1, Msg("btnSwitch"));
+        Press(1, "btnSwitch");
         Engine.Frame();
 
         Assert.Equal((1, 1), (P(2).GetACID(), P(2).GetIndicator()));
@@ -156,7 +144,7 @@ public class LevelTests : GameTest
         Assert.Equal(100, (int)ac.SentTo(1).Single()["state"]);
         Assert.NotNull(GameObject.Find("Switch(Clone)"));
 
-        ac.Deliver(1, Msg("btnSwitch"));   // the search goes on from Player 2
+        Press(1, "btnSwitch");   // the search goes on from Player 2
         Engine.Frame();
         Assert.Equal(1, P(3).GetACID());
     }
@@ -165,23 +153,23 @@ public class LevelTests : GameTest
     public void Job13_Switch_RefusedWhileMovingUnlessWinded_AndWhenAllAreControlled()
     {
         var ac = Boot("Level 1", () => { Floor(9, ("Player 1", 1), ("Player 2", 5), ("Player 3", 7)); Wind(0); }, 2);
-        ac.Deliver(2, Msg("btnRight"));   // Player 2 (heavy) walks
+        Press(2, "btnRight");   // Player 2 (heavy) walks
         Engine.Run(0.05f);
         Assert.True(M(2).Moving);
-        ac.Deliver(2, Msg("btnSwitch"));
+        Press(2, "btnSwitch");
         Engine.Frame();
         Assert.Equal(2, P(2).GetACID());
         Assert.False(P(3).IsControlled);
-        ac.Deliver(2, Msg("btnRight", false));
+        Press(2, "btnRight", false);
 
         Assert.True(M(1).Moving && M(1).Winded);   // the wind carries Player 1
-        ac.Deliver(1, Msg("btnSwitch"));
+        Press(1, "btnSwitch");
         Engine.Frame();
         Assert.Equal(1, P(3).GetACID());
         Assert.False(P(1).IsControlled);
 
         ac.Connect(3);   // takes Player 1: now every character is controlled
-        ac.Deliver(3, Msg("btnSwitch"));
+        Press(3, "btnSwitch");
         Engine.Frame();
         Assert.Equal(new[] { 3, 2, 1 }, new[] { P(1).GetACID(), P(2).GetACID(), P(3).GetACID() });
         Assert.Empty(ac.SentTo(3));
@@ -226,21 +214,21 @@ public class LevelTests : GameTest
     public void Job15_PhoneButtons_MoveAndMorphTheCharacter_OutlineFollowsThePlayer()
     {
         var ac = Boot("Level 1", () => Floor(6, ("Player 1", 1), ("Player 2", 4)), 2);
-        ac.Deliver(9, Msg("btnRight"));   // a phone that steers nothing
+        Press(9, "btnRight");   // a phone that steers nothing
         Assert.Equal(0, P(1).HAxis);
 
-        ac.Deliver(1, Msg("btnRight"));
+        Press(1, "btnRight");
         Assert.Equal(1, P(1).HAxis);
         Engine.Run(0.1f);
-        ac.Deliver(1, Msg("btnRight", false));
+        Press(1, "btnRight", false);
         Assert.Equal(0, P(1).HAxis);
         Engine.Run(0.2f);
         Assert.Equal(2, X(1));
-        ac.Deliver(1, Msg("btnLeft"));
+        Press(1, "btnLeft");
         Assert.Equal(-1, P(1).HAxis);
-        ac.Deliver(1, Msg("btnLeft", false));
+        Press(1, "btnLeft", false);
 
-        ac.Deliver(1, Msg("btnMorph"));
+        Press(1, "btnMorph");
         Engine.Run(0.1f);
         Assert.Equal(Transformation.MorphModes.Weight, Mode(1));
 
@@ -337,7 +325,7 @@ public class LevelTests : GameTest
         foreach (var (mode, name) in new[] { (Transformation.MorphModes.Weight, "heavy"), (Transformation.MorphModes.Bridge, "bridge"),
             (Transformation.MorphModes.Push, "strength"), (Transformation.MorphModes.Jump, "jump") })
         {
-            ac.Deliver(1, Msg("btnMorph"));
+            Press(1, "btnMorph");
             Engine.Run(0.1f);
             Assert.Equal(mode, Mode(1));
             Assert.Equal(new[] { mode.ToString() }, ActiveBodies(1));
@@ -350,7 +338,7 @@ public class LevelTests : GameTest
     public void Job16_NoMorphWhileACharacterStandsOnTop()
     {
         var ac = Boot("Level 1", () => { Floor(6, ("Player 1", 1)); Scenes.Character("Player 2", 1, 2); }, 1);
-        ac.Deliver(1, Msg("btnMorph"));
+        Press(1, "btnMorph");
         Engine.Run(0.1f);
         Assert.Equal(Transformation.MorphModes.Jump, Mode(1));
         Assert.Null(GameObject.Find("Morph(Clone)"));
@@ -432,9 +420,9 @@ public class LevelTests : GameTest
             new GameObject("AltarBola").AddComponent<Animator>();
         }, 1, "Level 2");
         var bola = GameObject.Find("AltarBola").GetComponent<Animator>();
-        ac.Deliver(1, Msg("btnRight"));
+        Press(1, "btnRight");
         Engine.Run(0.15f);
-        ac.Deliver(1, Msg("btnRight", false));
+        Press(1, "btnRight", false);
         Assert.True(M(1).AtLevelExit && M(1).IsDead);
         Assert.True(bola.GetBool("Rise"));
         Assert.NotNull(GameObject.Find("DoorVictory(Clone)"));
@@ -447,11 +435,11 @@ public class LevelTests : GameTest
     [Fact]
     public void Job28_Death_PlaysItClearsControlAndAfter07sShowsAnAdAndReloads()
     {
-        var ac = Boot("Level 1", () => { Floor(6, ("Player 1", 1)); Trap(2); }, 1);
+        var ac = Boot("Level 1", () => { Floor(6, ("Player 1", 1)); Spike(2, 1); }, 1);
         int ads = 0;
         ac.onAdShow += () => ads++;
         var player = M(1);
-        ac.Deliver(1, Msg("btnRight"));
+        Press(1, "btnRight");
         for (int i = 0; i < 30 && !player.IsDead; i++) Engine.Frame();
 
         Assert.True(player.IsDead);

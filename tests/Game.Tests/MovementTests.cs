@@ -36,17 +36,12 @@ public class MovementTests : GameTest
 
     static int[] Span(int from, int to) { return Enumerable.Range(from, to - from + 1).ToArray(); }
 
-    static void Send(int phone, string element, bool pressed = true)
-    {
-        AirConsole.instance.Deliver(phone, new JObject { ["element"] = element, ["data"] = new JObject { ["pressed"] = pressed } });
-    }
-
     /// <summary>Presses a direction for one frame, so one move starts, then runs on.</summary>
     static void Tap(int phone, string button, float seconds = 0.6f)
     {
-        Send(phone, button);
+        Press(phone, button);
         Engine.Frame();
-        Send(phone, button, false);
+        Press(phone, button, false);
         Engine.Run(seconds);
     }
 
@@ -85,9 +80,9 @@ public class MovementTests : GameTest
     public void Job17_Walking_StepsOneCellWithAProxyOnTheTarget()
     {
         Level(Span(-1, 6), null, ("A", 20, 1), ("B", 1, 1));
-        Send(2, "btnRight");
+        Press(2, "btnRight");
         Engine.Frame();
-        Send(2, "btnRight", false);
+        Press(2, "btnRight", false);
         Assert.Equal(new Vector3(2, 1, 0), Proxy().transform.position);
         Engine.Run(0.1f);
         Assert.InRange(At("B").x, 1.3f, 1.7f);
@@ -104,9 +99,9 @@ public class MovementTests : GameTest
         Tap(2, "btnRight");
         Assert.Equal(new Vector3(1, 1, 0), At("B"));
         Assert.Null(Proxy());
-        Send(2, "btnLeft");
+        Press(2, "btnLeft");
         Engine.Frame();
-        Send(2, "btnLeft", false);
+        Press(2, "btnLeft", false);
         Assert.Equal(new Vector3(0, 0, 0), Proxy().transform.position);
         Engine.Run(0.8f);
         Assert.Equal(new Vector3(0, 0, 0), At("B"));
@@ -128,10 +123,10 @@ public class MovementTests : GameTest
     public void Job17_Walking_AProxyKeepsOthersOutOfTheCellItHolds()
     {
         Level(Span(0, 4), null, ("A", 3, 1), ("B", 1, 1));
-        Send(2, "btnRight");
+        Press(2, "btnRight");
         Engine.Frame();
         Tap(1, "btnLeft", 0f);
-        Send(2, "btnRight", false);
+        Press(2, "btnRight", false);
         Engine.Run(0.5f);
         Assert.Equal(new Vector3(2, 1, 0), At("B"));
         Assert.Equal(new Vector3(3, 1, 0), At("A"));
@@ -181,7 +176,7 @@ public class MovementTests : GameTest
         for (int i = 0; i < 3; i++) Tap(2, "btnRight", 0.4f);
         Assert.Equal(new Vector3(3, 1, 0), At("B"));
         Assert.Equal(new Vector3(2, 0, 0), At("C"));
-        Send(3, "btnMorph");
+        Press(3, "btnMorph");
         Engine.Run(1f);
         Assert.Equal(new Vector3(2, -2, 0), At("C"));
         Assert.False(M("C").IsDead);
@@ -220,7 +215,7 @@ public class MovementTests : GameTest
     public void Job20_PushingCharacters_APusherPushesAPushBodyOneCell()
     {
         Level(Span(0, 6), () => Crate(3, 1, 2), ("A", 20, 1), ("B", 21, 1), ("C", 1, 1), ("D", 2, 1));
-        Send(3, "btnMorph");
+        Press(3, "btnMorph");
         Engine.Run(0.2f);
         Assert.Equal(Transformation.MorphModes.Push, GameObject.Find("C").GetComponent<Transformation>().MorphMode);
         Tap(3, "btnRight", 1f);
@@ -233,14 +228,14 @@ public class MovementTests : GameTest
     public void Job20_PushingCharacters_WithAClearFrontNobodyMoves()
     {
         Level(Span(0, 6), null, ("A", 20, 1), ("B", 21, 1), ("C", 1, 1), ("D", 2, 1));
-        Send(3, "btnMorph");
+        Press(3, "btnMorph");
         Engine.Run(0.2f);
-        Send(3, "btnRight");
+        Press(3, "btnRight");
         Engine.Run(0.5f);
         Assert.Equal(new Vector3(1, 1, 0), At("C"));
         Assert.Equal(new Vector3(2, 1, 0), At("D"));
         Assert.Equal(PlayerMovement.MorphState.Activating, M("C").State);
-        Send(3, "btnRight", false);
+        Press(3, "btnRight", false);
         Engine.Run(0.1f);
         Assert.Equal(PlayerMovement.MorphState.Inactive, M("C").State);
         Assert.Equal(PlayerMovement.MorphState.Inactive, M("D").State);
