@@ -8,7 +8,7 @@ using UnityEngine.SceneManagement;
 /// <summary>
 /// Plays the Unity player's part: loads the build's scenes, runs the frames and relays the phones,
 /// reading one command a line from standard input:
-///   ready | connect N | disconnect N | N {json} | key K | wait S
+///   ready | connect N | disconnect N | N {json} | key K | wait S | end
 /// </summary>
 public static class Program
 {
@@ -28,6 +28,7 @@ public static class Program
                 case "ready": airConsole.BecomeReady("ready"); break;
                 case "connect": airConsole.Connect(int.Parse(words[1])); break;
                 case "disconnect": airConsole.Disconnect(int.Parse(words[1])); break;
+                case "end": airConsole.EndGame(); break;
                 case "key":
                     Engine.PressKey(words[1]);
                     Engine.PressButton(words[1]);
@@ -44,7 +45,8 @@ public static class Program
 
     static void Report()
     {
-        Console.WriteLine("scene: " + SceneManager.GetActiveScene().name);
+        Console.WriteLine("scene: " + SceneManager.GetActiveScene().name + ", music " + AudioCheck.VolumeMusic
+            + ", sound " + AudioCheck.VolumeSound + ", time scale " + Time.timeScale);
         var airConsole = AirConsole.instance;
         foreach (int id in airConsole.GetControllerDeviceIds())
         {

@@ -12,36 +12,72 @@ public static class Scenes
         new Color(1, 1, 1, 1), new Color(1, 0, 0, 1), new Color(0, 0, 1, 1), new Color(0, 1, 0, 1), new Color(1, 1, 0, 1)
     };
 
-    /// <summary>Registers Preload, Cover and Level 1 in build order.</summary>
+    /// <summary>Registers the build in order, so every index the scripts compute lands on a screen:
+    /// the cover's start goes to the Intro, the intro two scenes on to the first tutorial.</summary>
     public static void Register()
     {
         Engine.AddScene("Preload", Preload);
         Engine.AddScene("Cover", Cover);
-        Engine.AddScene("Level 1", Level1);
+        Engine.AddScene("Intro", Intro);
+        Engine.AddScene("Ending", Ending);
+        foreach (string name in new[] { "Tutorial 01 Jump", "Tutorial 02 Bridge", "Tutorial 03 Push", "Tutorial 04 Heavy", "Level 1", "Level 20" })
+            Engine.AddScene(name, Level);
+        Engine.AddScene("LevelSelector", LevelSelector);
+        Engine.AddScene("Hero", Hero);
     }
 
+    /// <summary>Boot scene; ChangeGameManager sits on the AirConsole object, kept for the whole session.</summary>
     public static void Preload()
     {
         new GameObject("Preload").AddComponent<Preload>();
-        // AudioSynch names it Jukebox; under that name already it would find itself and leave.
+        Music();
+        var airConsole = new GameObject("AirConsole");
+        airConsole.AddComponent<AirConsole>();
+        airConsole.AddComponent<ChangeGameManager>();
+        Object.DontDestroyOnLoad(airConsole);
+    }
+
+    /// <summary>The music object; AudioSynch names it Jukebox (under that name already it would find itself and leave).</summary>
+    public static GameObject Music()
+    {
         var music = new GameObject("Music");
         music.AddComponent<AudioSource>();
         music.AddComponent<AudioCheck>().isMusic = true;
         music.AddComponent<AudioSynch>();
         music.AddComponent<SongTransition>();
-        var airConsole = new GameObject("AirConsole");
-        airConsole.AddComponent<AirConsole>();
-        Object.DontDestroyOnLoad(airConsole);
+        return music;
     }
 
     public static void Cover()
     {
-        var menu = new GameObject("Main Menu");
-        menu.AddComponent<MainMenu>();
-        menu.AddComponent<ChangeGameManager>();
+        new GameObject("Main Menu").AddComponent<MainMenu>();
     }
 
-    public static void Level1()
+    public static void Intro() { Timeline(false); }
+
+    public static void Ending() { Timeline(true); }
+
+    /// <summary>A two-second timeline played by IntroOutroManager.</summary>
+    static void Timeline(bool outro)
+    {
+        var go = new GameObject("Timeline");
+        go.AddComponent<PlayableDirector>().duration = 2;
+        go.AddComponent<IntroOutroManager>().isOutro = outro;
+    }
+
+    public static void LevelSelector()
+    {
+        foreach (string n in new[] { "LocationYellow", "LocationRed", "LocationGreen" }) new GameObject(n);
+        new GameObject("Level Select").AddComponent<LevelSelectManager>().youAreHere = new GameObject("You Are Here").transform;
+    }
+
+    public static void Hero()
+    {
+        new GameObject("Hero").AddComponent<HeroManager>();
+    }
+
+    /// <summary>Every tutorial and level: two characters on a floor walk right into the door.</summary>
+    public static void Level()
     {
         LevelCamera();
         for (int x = -1; x <= 9; x++) Block(x, 0);
@@ -116,7 +152,10 @@ public static class Scenes
     {
         var door = new GameObject("Door") { tag = "Door" };
         door.transform.position = new Vector3(x, y, 0);
-        door.AddComponent<BoxCollider2D>();
+        // The lower half of its cell: the probe over a Jump character's head must not take it for a block.
+        var collider = door.AddComponent<BoxCollider2D>();
+        collider.size = new Vector2(1, 0.5f);
+        collider.offset = new Vector2(0, -0.25f);
         var slots = door.AddComponent<DoorSlotManager>();
         slots.allColors = (Color[])PlayerColors.Clone();
         var markers = Child(door, "DoorMarker");

@@ -18,6 +18,7 @@ namespace UnityEngine
         static readonly List<Coroutine> coroutines = new List<Coroutine>();
         static readonly List<(MonoBehaviour owner, string method, float time)> invokes = new List<(MonoBehaviour, string, float)>();
         static readonly List<(Object target, float time)> destroys = new List<(Object, float)>();
+        static readonly List<Exception> thrown = new List<Exception>();
         static List<Component> pendingAwake;
         static int queuedScene = -1;
         static long counter;
@@ -38,6 +39,11 @@ namespace UnityEngine
         /// <summary>Loads scene 0 as the player does at launch.</summary>
         public static void LoadFirstScene() { queuedScene = 0; LoadQueuedScene(); }
 
+        /// <summary>What the scripts threw, oldest first: logged, and the loop went on.</summary>
+        public static IReadOnlyList<Exception> Thrown { get { return thrown; } }
+
+        internal static void Threw(Exception e) { thrown.Add(e); Debug.LogError(e); }
+
         /// <summary>True once a script called Application.Quit.</summary>
         public static bool HasQuit { get { return quit; } }
 
@@ -56,7 +62,7 @@ namespace UnityEngine
         /// <summary>Clears every object, scene, queue, input and the time, for the next test.</summary>
         public static void Reset()
         {
-            objects.Clear(); scenes.Clear(); coroutines.Clear(); invokes.Clear(); destroys.Clear();
+            objects.Clear(); scenes.Clear(); coroutines.Clear(); invokes.Clear(); destroys.Clear(); thrown.Clear();
             keys.Clear(); nextKeys.Clear(); buttons.Clear(); nextButtons.Clear(); mouse.Clear(); nextMouse.Clear(); axes.Clear();
             pendingAwake = null; queuedScene = -1; activeScene = -1; frame = 0; fixedTime = 0; quit = false; endOfFrame = false;
             Time.time = 0; Time.deltaTime = 0; Time.timeScale = 1;
@@ -236,7 +242,7 @@ namespace UnityEngine
                 IEnumerator top = co.stack.Peek();
                 bool more;
                 try { more = top.MoveNext(); }
-                catch (Exception e) { Debug.LogError(e); break; }
+                catch (Exception e) { Threw(e); break; }
                 if (!more) { co.stack.Pop(); continue; }
                 object current = top.Current;
                 co.wait = current;

@@ -220,7 +220,7 @@ namespace UnityEngine
             catch (TargetInvocationException e)
             {
                 // As in Unity, a script's exception is logged and the loop goes on.
-                Debug.LogError(e.InnerException);
+                Engine.Threw(e.InnerException);
             }
         }
     }

@@ -1,7 +1,9 @@
 using System;
+using System.Linq;
 using NDream.AirConsole;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using Xunit;
 
 /// <summary>
 /// Each test starts from a clean engine and the scripts' own statics as a fresh launch has them.
@@ -20,7 +22,16 @@ public abstract class GameTest : IDisposable
         SwitchManager.setView = null;
     }
 
-    public void Dispose() { Engine.Reset(); }
+    /// <summary>Set by a test that states a script throws during it.</summary>
+    protected bool expectsThrow;
+
+    /// <summary>A test fails when a script threw during it, unless it stated that it expects that.</summary>
+    public void Dispose()
+    {
+        var thrown = Engine.Thrown.ToList();
+        Engine.Reset();
+        if (!expectsThrow) Assert.Empty(thrown);
+    }
 
     /// <summary>Phone presses (or lets go of) a controller element.</summary>
     protected static void Press(int phone, string element, bool pressed = true)

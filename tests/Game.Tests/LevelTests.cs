@@ -29,6 +29,7 @@ public class LevelTests : GameTest
         Engine.AddScene(name, level);
         foreach (string scene in after) Engine.AddScene(scene, () => { });
         Engine.LoadFirstScene();
+        Engine.Frame();
         AirConsole.instance.BecomeReady("code");
         Engine.Run(0.2f);   // past the level's replay of the phones already there (0.1 s)
         return AirConsole.instance;
@@ -347,7 +348,7 @@ public class LevelTests : GameTest
     [Fact]
     public void Job27_AllAtTheDoor_StopPlayVictoryStoreAndLoadTheNextLevel()
     {
-        var ac = Boot("Level 1", Scenes.Level1, 2, "Level 2");
+        var ac = Boot("Level 1", Scenes.Level, 2, "Level 2");
         Walk(ac, 2, "btnRight", 4);
         Assert.True(M(2).AtLevelExit);
         Assert.Equal(Scenes.PlayerColors[2], Marker(1));

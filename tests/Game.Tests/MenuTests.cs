@@ -21,41 +21,17 @@ public class MenuTests : GameTest
     static JToken Last(int id) => Ac.customDeviceStates.Last(s => (int?)(s["device"] ?? s["playerID"] ?? s["device_id"]) == id);
     static string View(int id) => (string)Last(id)["view"];
 
-    /// <summary>Preload first, then the given scenes in build order; loads Preload, readies the plugin
-    /// and connects the phones, then runs the first frame (Preload loads build index 1).</summary>
+    /// <summary>Preload first, then the given scenes in build order; loads Preload and
+    /// runs the first frame (Preload loads build index 1), then readies the plugin and connects the phones.</summary>
     static void Boot(int phones, params (string name, Action build)[] scenes)
     {
         Engine.AddScene("Preload", Scenes.Preload);
         foreach (var s in scenes) Engine.AddScene(s.name, s.build);
         Engine.LoadFirstScene();
+        Engine.Frame();
         Ac.BecomeReady("code");
         for (int i = 1; i <= phones; i++) Ac.Connect(i);
-        Engine.Frame();
     }
-
-    /// <summary>The music object as the scenes hold it; AudioSynch names it Jukebox.</summary>
-    static GameObject Music()
-    {
-        var music = new GameObject("Music");
-        music.AddComponent<AudioSource>();
-        music.AddComponent<AudioCheck>().isMusic = true;
-        music.AddComponent<AudioSynch>();
-        music.AddComponent<SongTransition>();
-        return music;
-    }
-
-    static void LevelSelector()
-    {
-        foreach (string n in new[] { "LocationYellow", "LocationRed", "LocationGreen" }) new GameObject(n);
-        new GameObject("Level Select").AddComponent<LevelSelectManager>().youAreHere = new GameObject("You Are Here").transform;
-    }
-
-    static Action Timeline(bool outro) => () =>
-    {
-        var go = new GameObject("Timeline");
-        go.AddComponent<PlayableDirector>().duration = 2;
-        go.AddComponent<IntroOutroManager>().isOutro = outro;
-    };
 
     static string Marker => GameObject.Find("You Are Here").transform.parent?.name;
 
@@ -79,7 +55,7 @@ public class MenuTests : GameTest
     [Fact]
     public void Job2_OneJukebox_ASecondMusicObjectLeaves()
     {
-        Boot(0, ("Cover", () => Music()));
+        Boot(0, ("Cover", () => Scenes.Music()));
         var first = GameObject.Find("Jukebox");
         Engine.Frame();
         Assert.Single(UnityEngine.Object.FindObjectsOfType<AudioSynch>());
@@ -142,6 +118,23 @@ public class MenuTests : GameTest
     }
 
     [Fact]
+    public void Job5_TheCoverReachedAgainAfterReady_KeepsTheVolumes()
+    {
+        Scenes.Register();
+        Engine.LoadFirstScene();
+        Engine.Frame();
+        Ac.BecomeReady("code");
+        Ac.Connect(1);
+        SceneManager.LoadScene("Hero");
+        Engine.Run(0.2f);
+        Ac.Deliver(1, Button("skip"));
+        Engine.Run(2);
+        Assert.Equal("Cover", Scene);
+        Assert.Equal((1f, 1f), (AudioCheck.VolumeMusic, AudioCheck.VolumeSound));
+        Assert.Equal(1f, Jukebox.volume);
+    }
+
+    [Fact]
     public void Job6_SoundEffects_PrefabsByNameAndAPickedOption()
     {
         var options = new List<AudioClip> { new AudioClip { name = "a" }, new AudioClip { name = "b" } };
@@ -201,14 +194,14 @@ public class MenuTests : GameTest
         Assert.Equal("view-7", View(1));
         Assert.Equal("view-7", View(2));
         Engine.Run(0.6f);
-        Assert.Equal("Level 1", Scene);
+        Assert.Equal("Intro", Scene);
     }
 
     [Fact]
     public void Job9_Intro_PlaysTheTimelineThenGoesTwoScenesOn()
     {
         LevelSelectManager.currentLevel = LevelSelectManager.tutorialLevel = 4;
-        Boot(1, ("Intro", Timeline(false)), ("Cutscene", Empty), ("Level 1", Empty));
+        Boot(1, ("Intro", Scenes.Intro), ("Cutscene", Empty), ("Level 1", Empty));
         Engine.Run(0.7f);
         Assert.Equal("Intro", Jukebox.clip.name);
         Assert.Equal(1, MainMenu.playerOne);
@@ -225,7 +218,7 @@ public class MenuTests : GameTest
     [Fact]
     public void Job10_HeroScreen_SeatsPhonesAndSkipGoesToTheCover()
     {
-        Boot(2, ("Hero", () => new GameObject("Hero").AddComponent<HeroManager>()), ("Cover", Empty), ("Level 21", Empty));
+        Boot(2, ("Hero", Scenes.Hero), ("Cover", Empty), ("Level 21", Empty));
         Engine.Run(0.2f);
         Assert.Equal("2", (string)Last(2)["player"]);
         Assert.Equal("view-3", View(2));
@@ -241,7 +234,7 @@ public class MenuTests : GameTest
     {
         LevelSelectManager.currentLevel = 3;
         LevelSelectManager.levelGroup = "view-4";
-        Boot(1, ("LevelSelector", LevelSelector), ("Level 3", Empty));
+        Boot(1, ("LevelSelector", Scenes.LevelSelector), ("Level 3", Empty));
         Engine.Run(0.2f);
         Assert.Equal("view-4", View(1));
         Assert.Equal(3, (int)Last(1)["level"]);
@@ -328,7 +321,7 @@ public class MenuTests : GameTest
     [InlineData("start", 25, 5, "Level 1", "view-15", null)]
     public void Job8_StartOrContinue_LevelGroupFromSavedProgress(string button, int level, int tutorial, string scene, string group, string marker)
     {
-        Boot(1, ("Cover", Scenes.Cover), ("Level 1", Empty), ("LevelSelector", LevelSelector));
+        Boot(1, ("Cover", Scenes.Cover), ("Level 1", Empty), ("LevelSelector", Scenes.LevelSelector));
         Ac.StorePersistentData("Level", JToken.FromObject(new { level }), "uid-1");
         Ac.StorePersistentData("Tutorial", JToken.FromObject(new { tutorial }), "uid-1");
         Engine.Run(0.2f);
@@ -354,8 +347,8 @@ public class MenuTests : GameTest
         Ac.Connect(2);
         Engine.Run(0.2f);
         Assert.Equal("view-2", View(1));
-        Ac.Deliver(1, Button("start"));
-        Engine.Run(0.6f);
+        SceneManager.LoadScene("Level 1");
+        Engine.Run(0.2f);
         var level = UnityEngine.Object.FindObjectOfType<SwitchManager>();
         level.StoreData(4);
         level.StoreTutorialData(2);
@@ -371,7 +364,7 @@ public class MenuTests : GameTest
     [Fact]
     public void Job9_Outro_PhoneSkipSendsView18AndGoesBackToTheCover()
     {
-        Boot(2, ("Cover", Empty), ("Outro", Timeline(true)));
+        Boot(2, ("Cover", Empty), ("Outro", Scenes.Ending));
         SceneManager.LoadScene("Outro");
         Engine.Run(0.3f);
         Assert.Equal("view-3", View(2));
@@ -391,7 +384,7 @@ public class MenuTests : GameTest
     public void Job9_Intro_AnyKeySkips()
     {
         LevelSelectManager.currentLevel = 4;
-        Boot(0, ("Intro", Timeline(false)), ("Cutscene", Empty), ("Level 1", Empty));
+        Boot(0, ("Intro", Scenes.Intro), ("Cutscene", Empty), ("Level 1", Empty));
         Engine.Run(0.2f);
         Engine.PressKey("space");
         Engine.Run(0.6f);
@@ -402,7 +395,7 @@ public class MenuTests : GameTest
     [Fact]
     public void Job10_HeroSlots_FourSeatedFifthSpectatorLeaverReplacedOrCleared()
     {
-        Boot(4, ("Hero", () => new GameObject("Hero").AddComponent<HeroManager>()), ("Cover", Empty));
+        Boot(4, ("Hero", Scenes.Hero), ("Cover", Empty));
         Engine.Run(0.2f);
         Ac.Connect(5);
         Assert.Equal(new[] { 1, 2, 3, 4 }, new[] { MainMenu.playerOne, MainMenu.playerTwo, MainMenu.playerThree, MainMenu.playerFour });
@@ -424,7 +417,7 @@ public class MenuTests : GameTest
     [InlineData(true)]
     public void Job10_Premium_GoesToLevel21(bool boughtOnTheHeroScreen)
     {
-        Boot(1, ("Hero", () => new GameObject("Hero").AddComponent<HeroManager>()), ("Cover", Empty), ("Level 21", Empty));
+        Boot(1, ("Hero", Scenes.Hero), ("Cover", Empty), ("Level 21", Empty));
         if (!boughtOnTheHeroScreen) Ac.MarkPremium(1);
         Engine.Run(0.2f);
         if (boughtOnTheHeroScreen) Ac.MarkPremium(1);
@@ -438,7 +431,7 @@ public class MenuTests : GameTest
     public void Job11_LockedLevelAndUnpaidLevel21_AreRefused()
     {
         LevelSelectManager.currentLevel = 3;
-        Boot(1, ("LevelSelector", LevelSelector), ("Level 5", Empty), ("Level 21", Empty));
+        Boot(1, ("LevelSelector", Scenes.LevelSelector), ("Level 5", Empty), ("Level 21", Empty));
         Engine.Run(0.2f);
         int states = Ac.customDeviceStates.Count;
         Ac.Deliver(1, Button("level5"));
@@ -454,7 +447,7 @@ public class MenuTests : GameTest
     [Fact]
     public void Job11_BackAndForward_StopAtView4AndView6_SkipKeepsAWorld()
     {
-        Boot(1, ("LevelSelector", LevelSelector));
+        Boot(1, ("LevelSelector", Scenes.LevelSelector));
         Engine.Run(0.2f);
         Assert.Equal("view-15", View(1));
         var steps = new[]
@@ -478,7 +471,7 @@ public class MenuTests : GameTest
     public void Job11_Tutorial_SceneChosenByProgress(int tutorial, string scene)
     {
         LevelSelectManager.tutorialLevel = tutorial;
-        Boot(1, ("LevelSelector", LevelSelector), ("Tutorial 01 Jump", Empty), ("Tutorial 03 Push", Empty));
+        Boot(1, ("LevelSelector", Scenes.LevelSelector), ("Tutorial 01 Jump", Empty), ("Tutorial 03 Push", Empty));
         Engine.Run(0.2f);
         Ac.Deliver(1, Button("tutorial"));
         Assert.Equal("view-7", View(1));
@@ -490,7 +483,7 @@ public class MenuTests : GameTest
     [Fact]
     public void Job11_AdShowMutesAndAdCompleteRestoresVolumes()
     {
-        Boot(1, ("LevelSelector", LevelSelector));
+        Boot(1, ("LevelSelector", Scenes.LevelSelector));
         Engine.Run(0.2f);
         float music = -1, sound = -1;
         Ac.onAdShow += () => { music = AudioCheck.VolumeMusic; sound = AudioCheck.VolumeSound; };
