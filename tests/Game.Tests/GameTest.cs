@@ -22,15 +22,12 @@ public abstract class GameTest : IDisposable
         SwitchManager.setView = null;
     }
 
-    /// <summary>Set by a test that states a script throws during it.</summary>
-    protected bool expectsThrow;
-
-    /// <summary>A test fails when a script threw during it, unless it stated that it expects that.</summary>
+    /// <summary>A test fails when a script threw during it (no test here expects a throw).</summary>
     public void Dispose()
     {
         var thrown = Engine.Thrown.ToList();
         Engine.Reset();
-        if (!expectsThrow) Assert.Empty(thrown);
+        Assert.Empty(thrown);
     }
 
     /// <summary>Phone presses (or lets go of) a controller element.</summary>

@@ -235,10 +235,10 @@ public class HazardTests : GameTest
         var player = Player("Player 1");
         Engine.SetAxis("Horizontal", 1);
         for (int i = 0; i < 60 && At("Player 1").x < 2.5f; i++) Engine.Frame();
-        Engine.SetAxis("Horizontal", 0); // it stops in the beam, at 3
+        Engine.SetAxis("Horizontal", 0); // its step goes on into the beam at 3
         for (int i = 0; i < 30 && !player.IsDead; i++) Engine.Frame();
         Assert.True(player.IsDead);
-        Assert.Equal(new Vector3(3, 1, 0), At("Player 1"));
+        Assert.InRange(At("Player 1").x, 2.5f, 2.9f); // killed as it enters the beam, not on arrival
         Assert.Equal(2.81f / 5.7f, Lifetime(laser.beam), 4); // down to its head at 1.35
         Engine.Run(0.1f);
         Assert.Equal(3.66f / 5.7f, Lifetime(laser.beam), 4); // now through the body to the ground
@@ -426,13 +426,20 @@ public class HazardTests : GameTest
             Ground(-1, 1, 2);
             Ground(-1, 6, 0);
             Spike(3, 1);
-            Scenes.Character("Player 1", 1, 3);
+            Scenes.Character("Player 1", 0, 3);
         });
         var shadow = GameObject.Find("ShadowSprite").transform; // unparented: it no longer follows by itself
         var sprite = shadow.GetComponent<SpriteRenderer>();
         Engine.Run(0.1f);
-        Assert.Equal(new Vector3(1, 2.5f, 0), shadow.position); // on the ledge's top
+        Assert.Equal(new Vector3(0, 2.5f, 0), shadow.position); // on the ledge's top
         Assert.Equal(0.1875f, sprite.color.a, 4); // 0.5 * (2.5 + 0.8 - 3) / 0.8
+        Engine.SetAxis("Horizontal", 1); // one step along the ledge
+        Engine.Frame();
+        Engine.SetAxis("Horizontal", 0);
+        Engine.Run(0.4f);
+        Assert.Equal(new Vector3(1, 3, 0), At("Player 1"));
+        Assert.Equal(new Vector3(1, 2.5f, 0), shadow.position); // still on the surface below
+        Assert.Equal(0.1875f, sprite.color.a, 4);
         Engine.PressButton("Morph"); // Jump -> Weight: the shadow narrows to nothing and back
         float narrowest = 1;
         for (int i = 0; i < 12; i++) { Engine.Frame(); narrowest = Mathf.Min(narrowest, shadow.localScale.x); }

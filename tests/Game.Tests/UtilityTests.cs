@@ -113,22 +113,26 @@ public class UtilityTests : GameTest
         var errors = new StringWriter();
         TextWriter console = System.Console.Error;
         System.Console.SetError(errors);
+        string withMaterial, bare;
         try
         {
             Play(() =>
             {
-                var bare = new GameObject("Camera");
-                bare.AddComponent<Camera>();
-                bare.AddComponent<DisplayGrid>();
-                var withMaterial = new GameObject("Camera 2");
-                withMaterial.AddComponent<Camera>();
-                withMaterial.AddComponent<DisplayGrid>().mat = new Material();
+                var camera = new GameObject("Camera");
+                camera.AddComponent<Camera>();
+                camera.AddComponent<DisplayGrid>().mat = new Material();
             });
+            withMaterial = errors.ToString();
+            var bareCamera = new GameObject("Camera 2");
+            bareCamera.AddComponent<Camera>();
+            bareCamera.AddComponent<DisplayGrid>();
+            Engine.Frame();
+            bare = errors.ToString();
         }
         finally { System.Console.SetError(console); }
 
-        string[] lines = errors.ToString().Split('\n', System.StringSplitOptions.RemoveEmptyEntries);
-        Assert.Equal(new[] { "Please Assign a material on the inspector" }, lines);
+        Assert.Equal("", withMaterial);
+        Assert.Equal("Please Assign a material on the inspector", bare.Trim());
     }
 
     [Fact]
