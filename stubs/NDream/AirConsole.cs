@@ -25,7 +25,6 @@ namespace NDream.AirConsole
         public event Action onGameEnd;
 
         bool ready;
-        int activePlayers = -1;
         readonly List<int> controllers = new List<int>();
         readonly HashSet<int> premium = new HashSet<int>();
         readonly Dictionary<string, JObject> store = new Dictionary<string, JObject>();
@@ -48,7 +47,7 @@ namespace NDream.AirConsole
         public bool IsAirConsoleUnityPluginReady() { return ready; }
         public List<int> GetControllerDeviceIds() { return controllers.ToList(); }
         public string GetUID(int device_id) { return "uid-" + device_id; }
-        public void SetActivePlayers(int max_players) { activePlayers = max_players; }
+        public void SetActivePlayers(int max_players) { }
         public void SetCustomDeviceState(object data) { customDeviceStates.Add(JToken.FromObject(data)); }
         public void Message(int to, object data) { SentTo(to).Add(JToken.FromObject(data)); }
         public void Broadcast(object data) { foreach (int id in controllers) Message(id, data); }

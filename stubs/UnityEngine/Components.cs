@@ -1,5 +1,8 @@
 // Stand-ins for Unity's built-in components and assets that only keep what the scripts set on them
-// (no drawing, no sound, no animation clips), Unity's editor attributes, GL and Gizmos.
+// (no drawing, no sound, no animation clips): Animator, AnimatorStateInfo, AudioClip, AudioSource,
+// ParticleSystem, Material, Renderer, SpriteRenderer, SkinnedMeshRenderer, Camera, UI.Image and
+// Playables.PlayableDirector; GL and Gizmos, which draw nothing; and the editor attributes
+// AddComponentMenu, ExecuteInEditMode, RequireComponent, SerializeField, Range, Header and Space.
 using System;
 using System.Collections.Generic;
 
@@ -63,9 +66,8 @@ namespace UnityEngine
         int maxParticles = 1000;
 
         public MainModule main { get { return new MainModule { system = this }; } }
-        public bool isPlaying { get; private set; }
-        public void Play() { isPlaying = true; }
-        public void Stop() { isPlaying = false; }
+        public void Play() { }
+        public void Stop() { }
         public void Clear() { }
     }
 
@@ -73,7 +75,7 @@ namespace UnityEngine
     {
         readonly Dictionary<string, object> properties = new Dictionary<string, object>();
 
-        public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
+        public Color color { set { SetColor("_Color", value); } }
         public void SetFloat(string name, float value) { properties[name] = value; }
         public void SetColor(string name, Color value) { properties[name] = value; }
         public float GetFloat(string name) { return properties.TryGetValue(name, out object v) ? (float)v : 0; }
@@ -91,7 +93,7 @@ namespace UnityEngine
             get { return materials.Length > 0 ? materials[0] : null; }
             set { if (materials.Length == 0) materials = new Material[1]; materials[0] = value; }
         }
-        public Material sharedMaterial { get { return material; } set { material = value; } }
+        public Material sharedMaterial { get { return material; } }
     }
 
     public class SpriteRenderer : Renderer
@@ -149,7 +151,7 @@ namespace UnityEngine
     public sealed class HeaderAttribute : Attribute { public HeaderAttribute(string header) { } }
 
     [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SpaceAttribute : Attribute { public SpaceAttribute() { } public SpaceAttribute(float height) { } }
+    public sealed class SpaceAttribute : Attribute { public SpaceAttribute(float height) { } }
 }
 
 namespace UnityEngine.UI
@@ -165,16 +167,11 @@ namespace UnityEngine.Playables
     public class PlayableDirector : Behaviour
     {
         // Not a MonoBehaviour, so no Update reaches it: the time is read off the game clock since Play.
-        double current;
         float playStart = -1;
 
         /// <summary>Length of the timeline; the host sets it, as the timeline asset would.</summary>
         public double duration { get; set; }
-        public double time
-        {
-            get { return playStart < 0 ? current : Math.Min(duration, current + Time.time - playStart); }
-            set { current = value; if (playStart >= 0) playStart = Time.time; }
-        }
+        public double time { get { return playStart < 0 ? 0 : Math.Min(duration, Time.time - playStart); } }
         public void Play() { if (playStart < 0) playStart = Time.time; }
     }
 }

@@ -1,5 +1,8 @@
 // Stand-in for the Unity player loop. Engine is the stand-in's own class: the host (example, tests)
-// registers the build's scenes, loads the first, runs frames and sets input through it.
+// registers the build's scenes, loads the first, runs frames, sets input and reads what the scripts
+// threw through it. Also here: the coroutine types (YieldInstruction, Coroutine, WaitForSeconds,
+// WaitForEndOfFrame), Time, KeyCode, Input, RuntimePlatform, Application, Debug, and
+// SceneManagement's Scene, SceneManager and SceneUtility.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -30,7 +33,6 @@ namespace UnityEngine
         internal static bool quit;
         internal static readonly HashSet<string> keys = new HashSet<string>(), nextKeys = new HashSet<string>();
         internal static readonly HashSet<string> buttons = new HashSet<string>(), nextButtons = new HashSet<string>();
-        internal static readonly HashSet<int> mouse = new HashSet<int>(), nextMouse = new HashSet<int>();
         internal static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
 
         /// <summary>Registers the next scene of the build with the builder that makes its objects.</summary>
@@ -49,7 +51,6 @@ namespace UnityEngine
 
         public static void PressKey(string key) { nextKeys.Add(key.ToLowerInvariant()); }
         public static void PressButton(string name) { nextButtons.Add(name); }
-        public static void ClickMouse(int button) { nextMouse.Add(button); }
         public static void SetAxis(string name, float value) { axes[name] = value; }
 
         /// <summary>Runs frames for the given seconds of unscaled time.</summary>
@@ -63,7 +64,7 @@ namespace UnityEngine
         public static void Reset()
         {
             objects.Clear(); scenes.Clear(); coroutines.Clear(); invokes.Clear(); destroys.Clear(); thrown.Clear();
-            keys.Clear(); nextKeys.Clear(); buttons.Clear(); nextButtons.Clear(); mouse.Clear(); nextMouse.Clear(); axes.Clear();
+            keys.Clear(); nextKeys.Clear(); buttons.Clear(); nextButtons.Clear(); axes.Clear();
             pendingAwake = null; queuedScene = -1; activeScene = -1; frame = 0; fixedTime = 0; quit = false; endOfFrame = false;
             Time.time = 0; Time.deltaTime = 0; Time.timeScale = 1;
             NDream.AirConsole.AirConsole.instance = null;
@@ -74,7 +75,7 @@ namespace UnityEngine
             frame++;
             Time.deltaTime = FrameTime * Time.timeScale;
             Time.time += Time.deltaTime;
-            Swap(keys, nextKeys); Swap(buttons, nextButtons); Swap(mouse, nextMouse);
+            Swap(keys, nextKeys); Swap(buttons, nextButtons);
 
             foreach (MonoBehaviour mb in Behaviours())
                 if (!mb.started && mb.isActiveAndEnabled) { mb.started = true; Messages.Call(mb, "Start"); }
@@ -330,9 +331,10 @@ namespace UnityEngine
 
         public static bool GetKeyDown(string name) { return Engine.keys.Contains(name.ToLowerInvariant()); }
         public static bool GetKeyDown(KeyCode key) { return GetKeyDown(Name(key)); }
-        public static bool anyKeyDown { get { return Engine.keys.Count > 0 || Engine.buttons.Count > 0 || Engine.mouse.Count > 0; } }
+        public static bool anyKeyDown { get { return Engine.keys.Count > 0 || Engine.buttons.Count > 0; } }
         public static bool GetButtonDown(string buttonName) { return Engine.buttons.Contains(buttonName); }
-        public static bool GetMouseButtonDown(int button) { return Engine.mouse.Contains(button); }
+        // The player here has no mouse: no button is ever pressed.
+        public static bool GetMouseButtonDown(int button) { return false; }
         public static float GetAxisRaw(string axisName) { return Engine.axes.TryGetValue(axisName, out float v) ? v : 0; }
     }
 
@@ -359,13 +361,12 @@ namespace UnityEngine.SceneManagement
     {
         public string name { get; internal set; }
         public string path { get { return "Assets/Scenes/" + name + ".unity"; } }
-        public int buildIndex { get; internal set; }
     }
 
     public static class SceneManager
     {
         public static int sceneCountInBuildSettings { get { return Engine.SceneCount; } }
-        public static Scene GetActiveScene() { return new Scene { name = Engine.SceneName(Engine.activeScene), buildIndex = Engine.activeScene }; }
+        public static Scene GetActiveScene() { return new Scene { name = Engine.SceneName(Engine.activeScene) }; }
 
         public static void LoadScene(int sceneBuildIndex)
         {

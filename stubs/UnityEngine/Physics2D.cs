@@ -38,17 +38,14 @@ namespace UnityEngine
         }
     }
 
-    public class Collider2D : Behaviour
-    {
-        internal virtual Rect WorldBox { get { return new Rect(transform.position, Vector2.zero); } }
-    }
+    public class Collider2D : Behaviour { }
 
     public class BoxCollider2D : Collider2D
     {
         public Vector2 offset = Vector2.zero;
         public Vector2 size = Vector2.one;
 
-        internal override Rect WorldBox
+        internal Rect WorldBox
         {
             get
             {
@@ -73,11 +70,11 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
 
-        static IEnumerable<Collider2D> Colliders(int layerMask)
+        static IEnumerable<BoxCollider2D> Colliders(int layerMask)
         {
             return Engine.Objects().Where(go => go.activeInHierarchy && (layerMask & (1 << go.layer)) != 0)
                 .OrderBy(go => go.order)
-                .SelectMany(go => go.components.OfType<Collider2D>()).Where(c => c.enabled && !c.destroyed);
+                .SelectMany(go => go.components.OfType<BoxCollider2D>()).Where(c => c.enabled && !c.destroyed);
         }
 
         static bool Overlaps(Rect a, Rect b)
@@ -116,7 +113,7 @@ namespace UnityEngine
         {
             Vector2 dir = direction.normalized;
             var hits = new List<RaycastHit2D>();
-            foreach (Collider2D c in Colliders(layerMask))
+            foreach (BoxCollider2D c in Colliders(layerMask))
             {
                 Rect box = c.WorldBox;
                 var grown = new Rect(box.xMin - size.x / 2, box.yMin - size.y / 2, box.width + size.x, box.height + size.y);

@@ -44,14 +44,12 @@ namespace UnityEngine
         {
             const BindingFlags all = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
             FieldInfo field = c.GetType().GetField(name, all);
-            PropertyInfo prop = field == null ? c.GetType().GetProperty(name, all) : null;
-            Type type = field?.FieldType ?? prop.PropertyType;
+            Type type = field.FieldType;
             object v;
             if (type == typeof(AudioClip)) v = new AudioClip { name = (string)value };
             else if (typeof(Component).IsAssignableFrom(type)) v = prefab.components.First(x => x.GetType().Name == (string)value);
             else v = value.ToObject(type);
-            if (field != null) field.SetValue(c, v);
-            else prop.SetValue(c, v);
+            field.SetValue(c, v);
         }
     }
 }

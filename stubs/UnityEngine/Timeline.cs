@@ -1,29 +1,19 @@
-// Stand-ins for Unity's Playables and Timeline types that the camera track uses: a graph with a
-// reference resolver, script playables with an input count, tracks with clips, and the track attributes.
+// Stand-ins for Unity's Playables and Timeline types that the camera track uses: a graph with no table
+// of exposed references (a reference resolves to its default), script playables with an input count,
+// tracks with clips, and the track attributes.
 using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.Playables
 {
-    public interface IExposedPropertyTable
-    {
-        Object GetReferenceValue(string id, out bool idValid);
-    }
+    public interface IExposedPropertyTable { }
 
     public struct ExposedReference<T> where T : Object
     {
-        public string exposedName;
         public Object defaultValue;
 
-        public T Resolve(IExposedPropertyTable resolver)
-        {
-            if (resolver != null)
-            {
-                Object value = resolver.GetReferenceValue(exposedName, out bool valid);
-                if (valid) return value as T;
-            }
-            return defaultValue as T;
-        }
+        /// <summary>With no table of exposed references, the reference is its default value.</summary>
+        public T Resolve(IExposedPropertyTable resolver) { return defaultValue as T; }
     }
 
     /// <summary>A graph outside a director: it has no table of exposed references.</summary>

@@ -95,7 +95,7 @@ namespace UnityEngine
         }
 
         public new T GetComponentInChildren<T>() { return GetComponentsInChildren<T>().FirstOrDefault(); }
-        public new T[] GetComponentsInChildren<T>(bool includeInactive = false)
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             return SelfAndDescendants().Where(t => !t.destroyed && (includeInactive || t.gameObject.activeInHierarchy))
                 .SelectMany(t => t.gameObject.GetComponents<T>()).ToArray();
