@@ -181,7 +181,6 @@ namespace UnityEngine
                 (float)(cy * cx * cz + sy * sx * sz));
         }
 
-
         // Angles in degrees, each in [0, 360), that Euler turns back into this rotation.
         public Vector3 eulerAngles
         {

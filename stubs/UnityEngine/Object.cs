@@ -153,7 +153,7 @@ namespace UnityEngine
         public string tag { get { return owner.tag; } }
 
         public T GetComponent<T>() { return owner.GetComponent<T>(); }
-        public T GetComponentInChildren<T>() { return transform.GetComponentInChildren<T>(); }
+        public T GetComponentInChildren<T>() { return transform.GetComponentsInChildren<T>().FirstOrDefault(); }
         public bool CompareTag(string tag) { return owner.tag == tag; }
         public void SendMessage(string methodName) { owner.SendMessage(methodName); }
     }

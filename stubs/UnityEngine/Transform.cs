@@ -94,7 +94,6 @@ namespace UnityEngine
                 foreach (Transform t in child.SelfAndDescendants()) yield return t;
         }
 
-        public new T GetComponentInChildren<T>() { return GetComponentsInChildren<T>().FirstOrDefault(); }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             return SelfAndDescendants().Where(t => !t.destroyed && (includeInactive || t.gameObject.activeInHierarchy))
