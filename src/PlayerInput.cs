@@ -196,8 +196,8 @@ public class PlayerInput : MonoBehaviour
                 Camera.main.GetComponent<SwitchManager>().SetPlayersView(nextView);
 
                 // Scene names are expected to look like "Level N"; the number after "Level " picks
-                // the level-select page. A non-tutorial scene without that pattern makes Split or
-                // Parse throw.
+                // the level-select page, and a tutorial scene takes the saved progress instead. Any
+                // other scene without that pattern makes Split or Parse throw.
                 string[] substring = new[] { "Level " };
                 string currentLevel = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name;
 
@@ -207,7 +207,7 @@ public class PlayerInput : MonoBehaviour
                 }
                 else
                 {
-                    int levelID = int.Parse(currentLevel.Split(substring, System.StringSplitOptions.None)[1]);
+                    int levelID = currentLevel.Contains("Tutorial") ? LevelSelectManager.currentLevel : int.Parse(currentLevel.Split(substring, System.StringSplitOptions.None)[1]);
                     if (LevelSelectManager.currentLevel == 1 || LevelSelectManager.tutorialLevel < 5)
                         LevelSelectManager.levelGroup = "view-15";
                     else if (levelID > 20)

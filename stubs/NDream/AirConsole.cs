@@ -1,6 +1,7 @@
 // Replacement for the phone platform's Unity plugin (NDream.AirConsole.AirConsole): no server, no
-// phones. The host connects phones and delivers their messages; what the game sends is kept per phone,
-// persistent data lives in memory, ads never play and nobody is premium unless a test's own call says so.
+// phones. The host connects phones and delivers their messages (a handler's throw is logged, as the
+// engine logs a script's); what the game sends is kept per phone, persistent data lives in memory, ads
+// never play and nobody is premium unless a test's own call says so.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -93,16 +94,23 @@ namespace NDream.AirConsole
         public void Connect(int device_id)
         {
             controllers.Add(device_id);
-            onConnect?.Invoke(device_id);
+            Hand(() => onConnect?.Invoke(device_id));
         }
 
         public void Disconnect(int device_id)
         {
             controllers.Remove(device_id);
-            onDisconnect?.Invoke(device_id);
+            Hand(() => onDisconnect?.Invoke(device_id));
         }
 
-        public void Deliver(int from, JToken data) { onMessage?.Invoke(from, data); }
+        public void Deliver(int from, JToken data) { Hand(() => onMessage?.Invoke(from, data)); }
+
+        // As the engine does with a script's callback: what a handler throws is logged and the session goes on.
+        static void Hand(Action deliver)
+        {
+            try { deliver(); }
+            catch (Exception e) { Engine.Threw(e); }
+        }
 
         public void EndGame() { onGameEnd?.Invoke(); }
 

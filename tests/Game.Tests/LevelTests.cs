@@ -251,6 +251,7 @@ public class LevelTests : GameTest
     [InlineData("Level 3", 3, 5, "view-4")]
     [InlineData("Level 3", 1, 5, "view-15")]
     [InlineData("Tutorial 02 Bridge", 1, 2, "view-15")]
+    [InlineData("Tutorial 01 Jump", 12, 5, "view-5")]
     public void Job15_MiniMenu_ShowsAnAdAndGoesToLevelSelectorOnTheLevelsPage(string level, int current, int tutorial, string group)
     {
         var ac = Boot(level, () => Floor(6, ("Player 1", 1)), 1, "LevelSelector");
