@@ -5,7 +5,7 @@ using UnityEngine;
 [ExecuteInEditMode]
 public class DisplayGrid : MonoBehaviour
 {
-  private bool showGrid = false;
+  public bool showGrid = true;
 
   [Header("Wireframe Material")]
   public Material mat;

@@ -32,6 +32,7 @@ public class FlyMovement : MonoBehaviour
     void Start()
     {
         gO = gameObject;
+        if (model == null) { model = GetComponentInChildren<Animator>().transform; }
         if (faceBackwards)
         {
             // A backwards-facing fly keeps this fixed rotation because turning is turned off.
@@ -40,7 +41,6 @@ public class FlyMovement : MonoBehaviour
         }
         layer = gO.layer;
         
-        if (model == null) { model = GetComponentInChildren<Animator>().transform; }
         if (bound == null) { bound = transform.Find("Bound"); }
         bounds = new Vector3[2];
         bounds[0] = transform.position;
@@ -64,7 +64,7 @@ public class FlyMovement : MonoBehaviour
             // Step time is scaled by the leg length over the full span, so a partial leg gets a
             // matching share of moveDuration.
             float i = (Time.time - startTime) / (currMoveDuration * (movementMagnitude / boundsMagnitude));
-            if (newPosition != Vector3.zero)
+            if (lastDirection != 0)
             {
                 if (newPosition != oldPosition)
                 {
@@ -194,6 +194,7 @@ public class FlyMovement : MonoBehaviour
     {
         if (!Application.isPlaying)
         {
+            if (bound == null) { bound = transform.Find("Bound"); }
             Gizmos.color = Color.blue;
             // Draws the path in the editor only, because Bound is hidden once play starts.
             Gizmos.DrawWireSphere(bound.position, bound.localScale.x / 2);

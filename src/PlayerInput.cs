@@ -126,8 +126,9 @@ public class PlayerInput : MonoBehaviour
         }
 
 
-        // renderers has four entries, so outlines may have at most four. Each outline object needs
+        // renderers gets one entry per outline object. Each outline object needs
         // a SkinnedMeshRenderer with a second material that has an _Outline property.
+        renderers = new Renderer[outlines.Length];
         for (int i = 0; i < outlines.Length; i++)
         {
             renderers[i] = outlines[i].GetComponent<SkinnedMeshRenderer>();

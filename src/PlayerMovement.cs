@@ -717,11 +717,11 @@ public class PlayerMovement : MonoBehaviour
             {
                 var hit = Physics2D.Raycast(transform.position - Vector3.up + Vector3.right * lastDirection, -Vector3.up);
                 // In that case the first ray hit is skipped and the second one used. A single hit
-                // counts as no ground.
+                // or none counts as no ground.
                 if (right == rightDown)
                 {
                     var hitA = Physics2D.RaycastAll(transform.position - Vector3.up + Vector3.right * lastDirection, -Vector3.up);
-                    if (hitA.Length == 1)
+                    if (hitA.Length <= 1)
                         hit = new RaycastHit2D();
                     else
                         hit = hitA[1];
@@ -974,7 +974,7 @@ public class PlayerMovement : MonoBehaviour
             var cs = Physics2D.OverlapBoxAll(transform.position, new Vector2(0.8f, 0.8f), 0f);
             foreach (var c in cs)
             {
-                if (c.transform.gameObject.layer == LayerMask.NameToLayer("Altar"))
+                if (c.transform.gameObject.layer == LayerMask.NameToLayer("Altar") && !AtLevelExit)
                 {
                     AtLevelExit = true;
                 }

@@ -87,9 +87,9 @@ public class PushableObject : MonoBehaviour
     // Start is called before the first frame update
     void Start()
     {
-        // The local position is captured, while the respawn code writes it back as a world
-        // position, so both only agree when the parent sits at the origin.
-        respawnPoint = transform.localPosition;
+        // The world position is captured, as the respawn code writes it back as a world
+        // position.
+        respawnPoint = transform.position;
         currMoveDuration = moveDuration;
         children = transform.Find("PushableSurface");
 
@@ -407,7 +407,7 @@ public class PushableObject : MonoBehaviour
 
                                 currMoveDuration = moveDuration / fallSpeedMultiplier;
 
-                                FindVerticalSurface(verticalBinder);
+                                FindVerticalSurface(nextBinder);
                                 verticallyBound = false;
                                 verticalBinder = null;
                                 nextBinder = null;
@@ -828,7 +828,7 @@ public class PushableObject : MonoBehaviour
 
                             // A fall of more than 4 units counts as fatal and starts a respawn on
                             // landing.
-                            if ((fallPosition - transform.localPosition).magnitude > 4)
+                            if ((fallPosition - transform.position).magnitude > 4)
                             {
                                 destroyByFall = true;
                             }
@@ -918,7 +918,7 @@ public class PushableObject : MonoBehaviour
                 }
             }
 
-            if ((fallPosition - transform.localPosition).magnitude > 4)
+            if ((fallPosition - transform.position).magnitude > 4)
             {
                 destroyByFall = true;
             }
@@ -996,6 +996,7 @@ public class PushableObject : MonoBehaviour
                             else
                             {
                                 verticalBinder = cast2.transform.parent;
+                                heightDiff = cast2.transform.position.y - cast2.transform.parent.position.y + 1;
                             }
                             fallPosition.y = verticalBinder.position.y + 1;
                         } 
@@ -1009,6 +1010,7 @@ public class PushableObject : MonoBehaviour
                             else
                             {
                                 nextBinder = cast2.transform.parent;
+                                heightDiff = cast2.transform.position.y - cast2.transform.parent.position.y + 1;
                             }
 
                             fallPosition.y = nextBinder.position.y + 1;
@@ -1020,9 +1022,9 @@ public class PushableObject : MonoBehaviour
             {
                 // Is falling to infinity
                 fallPosition = transform.position + Vector3.right * direction * 1;
-                // Falls deeper than a pushed fall would but sets no destroyByFall, so the crate
-                // ends at y = -5 without respawning.
+                // Falls deeper than a pushed fall would, to y = -5, and is then respawned.
                 fallPosition.y = -5;
+                destroyByFall = true;
                 if (verticalBinder != null)
                 {
                     bindVertically = BoxBind.Unbind;

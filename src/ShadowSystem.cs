@@ -224,8 +224,7 @@ public class ShadowSystem : MonoBehaviour {
   }
 
   /// <summary>
-  /// Does not wait for a running MorphEffect. Setting animating blocks new morphs until the death
-  /// ends.
+  /// Stops a running MorphEffect. Setting animating blocks new morphs until the death ends.
   /// </summary>
   public void DeathEffect (float duration = 1f, string newName = null) {
     // to not break some important things
@@ -233,6 +232,7 @@ public class ShadowSystem : MonoBehaviour {
     // define animating
     animating = true;
     dead = true;
+    StopAllCoroutines ();
     // start morph animation
     StartCoroutine (DeathAnimation (duration, newName));
   }
@@ -258,14 +258,14 @@ public class ShadowSystem : MonoBehaviour {
       // the Animator transform is used instead.
       scaledObj = GetComponentInChildren <Animator> ().transform;
     }
-    // set time
-    float time = Time.time + duration;
     // set scale percentage
     float scalePercentage = 0;
     // save start scale
     var startScale = shadowT.localScale;
     // set duration based on start scale and bone scale
     duration *= (startScale.x * scaledObj.localScale.x / startScale.x);
+    // set time
+    float time = Time.time + duration;
     // while not finish duration
     while (scalePercentage < 1) {
       // get scale percentage

@@ -71,7 +71,7 @@ public class TiledObject : MonoBehaviour {
 	void UpdateMaterials()
 	{
 		SpriteRenderer[] children = transform.GetComponentsInChildren<SpriteRenderer> ();
-		Material mat = tileChild.GetComponent<SpriteRenderer> ().sharedMaterial;
+		Material mat = transform.GetChild (0).GetComponent<SpriteRenderer> ().sharedMaterial;
 
 		foreach (SpriteRenderer child in children) {
 			child.material = mat;

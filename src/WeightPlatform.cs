@@ -114,7 +114,7 @@ public class WeightPlatform : MonoBehaviour {
           // if is not moving
           if (!moving) {
             // reset time direction based on timer value
-            startTime = Time.time - timer * movementMagnitude;
+            startTime = Time.time - timer * currMoveDuration * movementMagnitude;
           }
           // start moving
           moving = true;
@@ -134,16 +134,17 @@ public class WeightPlatform : MonoBehaviour {
         // stop moving and go back
         moving = false;
         // reset end time
-        startTime = Time.time - (1 - timer) * movementMagnitude;
+        startTime = Time.time - (1 - timer) * currMoveDuration * movementMagnitude;
       }
     }// if is 0 players
-    else if (timer > 0) {
+    // Turns back once: a later pass would rebase on a stale timer and hold it back.
+    else if (timer > 0 && (moving || stop)) {
       // stop moving
       moving = false;
       // stop
       stop = false;
       // reset end time
-      startTime = Time.time - (1 - timer) * movementMagnitude;
+      startTime = Time.time - (1 - timer) * currMoveDuration * movementMagnitude;
     }
   }
 
@@ -151,7 +152,7 @@ public class WeightPlatform : MonoBehaviour {
     if (stop) {
       // A remainder under 0.05 means y is just above a whole unit. The platform is snapped there
       // and held by returning early.
-      if (transform.position.y % 1 < .05f) {
+      if (Mathf.Repeat (transform.position.y, 1) < .05f) {
         moving = false;
         // reset end time
         startTime = Time.time - timer * movementMagnitude;

@@ -66,6 +66,7 @@ public class WindManager : MonoBehaviour {
       } else {
         transform.position = new Vector3 (transform.position.x, Mathf.RoundToInt (transform.position.y), transform.position.z);
         transform.rotation = Quaternion.identity;
+        transform.Find ("ShadowSprite").GetComponent <SpriteRenderer> ().enabled = true;
       }
 
       WindDirection ();
@@ -111,6 +112,10 @@ public class WindManager : MonoBehaviour {
           hitFirstDistance = hit.distance;
           hitFisrtPoint = hit.point;
         }
+      }
+      // Only light players hit: nothing blocks the draft, as when nothing is hit.
+      if (hitFirstDistance == -1) {
+        hitFirstDistance = 30;
       }
       var mainD = draft.main;
       // Lifetime scales with the distance to the blocker: 4.7 units with windLimiter 1.5 gives

@@ -57,20 +57,20 @@ public class HazardTests : GameTest
     // ---- 22 weight platform ----
 
     /// <summary>Ground at y 3 left of a size-2 platform (cells 3, 4), a wall at (5, 4), the floor
-    /// below it at y 0 and a lower way out on the right at y 1.</summary>
-    static Transform PlatformLevel()
+    /// below it at y 0 and a lower way out on the right at y 1; all raised by y.</summary>
+    static Transform PlatformLevel(int y = 0)
     {
         Transform platform = null;
         Level(() =>
         {
-            Ground(-1, 2, 3);
-            Scenes.Block(5, 4);
-            Ground(3, 4, 0);
-            Ground(5, 7, 1);
-            Scenes.Block(8, 2);
-            platform = Platform(3, 3, 2);
-            Scenes.Character("Player 1", 1, 4);
-            Scenes.Character("Player 2", 2, 4);
+            Ground(-1, 2, 3 + y);
+            Scenes.Block(5, 4 + y);
+            Ground(3, 4, 0 + y);
+            Ground(5, 7, 1 + y);
+            Scenes.Block(8, 2 + y);
+            platform = Platform(3, 3 + y, 2);
+            Scenes.Character("Player 1", 1, 4 + y);
+            Scenes.Character("Player 2", 2, 4 + y);
         }, phones: true);
         Join(2);
         return platform;
@@ -95,31 +95,40 @@ public class HazardTests : GameTest
         Press(2, "btnRight");
         Engine.Run(0.3f);
         Assert.Equal(1, platform.position.y);
-        Engine.Run(1.5f);
+        for (int i = 0; i < 60 && platform.position.y == 1; i++) Engine.Frame();
+        Engine.Run(0.2f);
+        Assert.InRange(platform.position.y, 1.5f, 2.9f); // glides back up over 0.4 s
+        Engine.Run(1.3f);
         Assert.Equal(new Vector3(6, 2, 0), At("Player 1"));
         Assert.Equal(3, platform.position.y);
     }
 
-    [Fact]
-    public void Job22_WeightPlatform_CountsWeightsStandingOnIt_HaltsAtAWholeHeightWhenOneLeavesWeight()
+    [Theory]
+    [InlineData(0)]
+    [InlineData(-3)] // it halts below zero too
+    public void Job22_WeightPlatform_CountsWeightsStandingOnIt_HaltsAtAWholeHeightWhenOneLeavesWeight(int y)
     {
-        var platform = PlatformLevel();
+        var platform = PlatformLevel(y);
         Press(2, "btnRight");
         Engine.Run(0.5f);
         Press(2, "btnRight", false);
         Engine.Run(0.5f);
-        Assert.Equal(3, platform.position.y); // one Weight on it, one light character in the level
+        Assert.Equal(3 + y, platform.position.y); // one Weight on it, one light character in the level
         Press(1, "btnMorph");
         Engine.Run(0.5f);
-        Assert.Equal(3, platform.position.y); // two Weights in the level, still one on it
+        Assert.Equal(3 + y, platform.position.y); // two Weights in the level, still one on it
         Press(1, "btnRight");
-        for (int i = 0; i < 60 && platform.position.y > 2.7f; i++) Engine.Frame();
+        for (int i = 0; i < 60 && platform.position.y > 2.7f + y; i++) Engine.Frame();
         Press(1, "btnRight", false);
-        Assert.InRange(platform.position.y, 2.1f, 2.7f);
+        Assert.InRange(platform.position.y, 2.1f + y, 2.7f + y);
         Press(1, "btnMorph"); // Weight -> Bridge: one Weight short, it halts at the next whole height
         Engine.Run(1f);
-        Assert.Equal(2, platform.position.y);
-        Assert.Equal(new Vector3(4, 3, 0), At("Player 2"));
+        Assert.Equal(2 + y, platform.position.y);
+        Assert.Equal(new Vector3(4, 3 + y, 0), At("Player 2"));
+        for (int i = 0; i < 2; i++) { Press(1, "btnMorph"); Engine.Run(0.5f); } // Bridge -> Push -> Jump
+        Press(1, "btnMorph"); // -> Weight: two Weights on it again
+        for (int i = 0; i < 60 && platform.position.y > 1.99f + y; i++) Engine.Frame();
+        Assert.InRange(platform.position.y, 1.5f + y, 1.99f + y); // sinks on from there, no jump
     }
 
     // ---- 23 wind ----
@@ -180,7 +189,11 @@ public class HazardTests : GameTest
             Scenes.Block(0, 1);
             wind = Wind(8, 1, WindManager.Directions.Left, upsideDown: true);
             open = Wind(30, 10, WindManager.Directions.Right);
+            Ground(32, 42, 9);
+            Scenes.Block(20, 0);
             Scenes.Character("Player 1", 4, 1);
+            Scenes.Character("Player 2", 20, 1); // Weight, out of the way
+            Scenes.Character("Player 3", 33, 10); // Bridge, in the open wind's way
         });
         Engine.Run(3.5f);
         Assert.Equal(180, wind.transform.eulerAngles.z, 3);
@@ -189,7 +202,7 @@ public class HazardTests : GameTest
         Assert.False(wind.transform.Find("ShadowSprite").GetComponent<SpriteRenderer>().enabled);
         Assert.Equal(new Vector3(1, 1, 0), At("Player 1"));
         Assert.Equal(7 / 3f, Lifetime(wind.draft), 4); // the wall at 0.5: floor(7.5) / 3
-        Assert.Equal(10, Lifetime(open.draft), 4); // nothing in its way: as if 30 units off
+        Assert.Equal(10, Lifetime(open.draft), 4); // only a light character in its way: as if 30 units off
         Engine.SetAxis("Horizontal", 1);
         Engine.Run(1f);
         Assert.Equal(new Vector3(1, 1, 0), At("Player 1")); // light: held by the wind
@@ -394,23 +407,28 @@ public class HazardTests : GameTest
     [Fact]
     public void Job26_Fly_ABlockInItsWayTurnsItBackEarly_FacingBackwardsItNeverTurns()
     {
-        FlyMovement fly = null, backwards = null;
+        FlyMovement fly = null, backwards = null, origin = null;
         Level(() =>
         {
-            Ground(-1, 9, 0);
+            Scenes.Block(-1, 0);
+            Ground(1, 9, 0);
             Scenes.Block(6, 1);
             fly = Fly("Fly", 2, 1, 8, 1);
             backwards = Fly("Backwards", 2, 4, 5, 4);
             backwards.faceBackwards = true;
+            backwards.model = null; // found by its Animator
+            origin = Fly("Origin", 0, -3, 0, 0);
             Scenes.Character("Player 1", -1, 1);
         });
-        float most = 0;
+        float most = 0, top = -3;
         for (int i = 0; i < 258; i++)
         {
             Engine.Frame();
             most = Mathf.Max(most, fly.transform.position.x);
+            top = Mathf.Max(top, origin.transform.position.y);
             Assert.Equal(140, backwards.model.eulerAngles.y, 2);
         }
+        Assert.Equal(0, top, 3); // a Bound at the world origin is reached like any other
         Assert.InRange(most, 4.9f, 5.05f); // the block's face at 5.5, not the Bound at 8
         Assert.Equal(new Vector3(2, 1, 0), fly.transform.position);
         Assert.InRange(backwards.transform.position.x, 4.5f, 5f); // it went to its Bound and back

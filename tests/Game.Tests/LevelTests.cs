@@ -214,7 +214,11 @@ public class LevelTests : GameTest
     [Fact]
     public void Job15_PhoneButtons_MoveAndMorphTheCharacter_OutlineFollowsThePlayer()
     {
-        var ac = Boot("Level 1", () => Floor(6, ("Player 1", 1), ("Player 2", 4)), 2);
+        var ac = Boot("Level 1", () =>
+        {
+            Floor(6, ("Player 1", 1), ("Player 2", 4));
+            P(2).outlines = P(2).outlines.Take(2).ToArray(); // fewer outline objects than four
+        }, 2);
         Press(9, "btnRight");   // a phone that steers nothing
         Assert.Equal(0, P(1).HAxis);
 
@@ -240,9 +244,9 @@ public class LevelTests : GameTest
         Assert.Equal((2f, Transformation.MorphModes.Weight), (X(1), Mode(1)));
 
         Assert.All(OutlineMaterials(1), m => Assert.Equal((7f, Scenes.PlayerColors[1]), (m.GetFloat("_Outline"), m.GetColor("_OutlineColor"))));
-        Assert.All(OutlineMaterials(2), m => Assert.Equal((7f, Scenes.PlayerColors[2]), (m.GetFloat("_Outline"), m.GetColor("_OutlineColor"))));
+        Assert.All(OutlineMaterials(2).Take(2), m => Assert.Equal((7f, Scenes.PlayerColors[2]), (m.GetFloat("_Outline"), m.GetColor("_OutlineColor"))));
         ac.Disconnect(2);
-        Assert.All(OutlineMaterials(2), m => Assert.Equal((0f, Scenes.PlayerColors[0]), (m.GetFloat("_Outline"), m.GetColor("_OutlineColor"))));
+        Assert.All(OutlineMaterials(2).Take(2), m => Assert.Equal((0f, Scenes.PlayerColors[0]), (m.GetFloat("_Outline"), m.GetColor("_OutlineColor"))));
     }
 
     [Theory]

@@ -25,21 +25,27 @@ public class UtilityTests : GameTest
     [Fact]
     public void Job30_Tiling_FillsTheParentsWidthWithCentredTiles()
     {
-        Transform tiles = null;
+        Transform tiles = null, dragged = null;
         var material = new Material();
-        Play(() =>
+        Transform Tiles(float width)
         {
             var platform = new GameObject("Platform");
-            platform.transform.localScale = new Vector3(3, 1, 1);
+            platform.transform.localScale = new Vector3(width, 1, 1);
             var tiled = new GameObject("Tiles");
             tiled.transform.SetParent(platform.transform, false);
             tiled.AddComponent<TiledObject>().activeOnPlaying = true;
             var tile = new GameObject("Tile");
             tile.transform.SetParent(tiled.transform, false);
             tile.AddComponent<SpriteRenderer>().material = material;
-            tiles = tiled.transform;
+            return tiled.transform;
+        }
+        Play(() =>
+        {
+            tiles = Tiles(3);
+            dragged = Tiles(2.5f); // a fractional width leaves the tiles as they are
         });
 
+        Assert.Equal(1, dragged.childCount);
         Assert.Equal(3, tiles.childCount);
         for (int i = 0; i < 3; i++)
         {
