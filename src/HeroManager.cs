@@ -28,30 +28,30 @@ public class HeroManager : MonoBehaviour
     /// <param name="device_id"></param>
     void OnConnect(int device_id = 0)
     {
-        // After the object is destroyed this handler adds itself back and does nothing else.
+        // After the object is destroyed this handler removes itself and does nothing else.
         if (this == null)
         {
-            AirConsole.instance.onConnect += OnConnect;
+            AirConsole.instance.onConnect -= OnConnect;
             return;
         }
 
         // -1 clears the active player list, so slots come only from the MainMenu fields.
         AirConsole.instance.SetActivePlayers(-1);
-        // Fills the first empty slot (below 0) or the slot this device already has; a repeat call
-        // gives the same slot.
-        if (MainMenu.playerOne < 0 || MainMenu.playerOne == device_id) // checks if playerOne is
+        // Fills the slot this device already has, or else the first empty slot (below 0); a repeat
+        // call gives the same slot.
+        if ((MainMenu.playerOne < 0 && device_id != MainMenu.playerTwo && device_id != MainMenu.playerThree && device_id != MainMenu.playerFour) || MainMenu.playerOne == device_id) // checks if playerOne is
         {
             MainMenu.playerOne = device_id;                                      // not set or dc`ed
             co<int, string, string> data = new co<int, string, string>(device_id, "1", "view-3");
             AirConsole.instance.SetCustomDeviceState(data);
         }
-        else if (MainMenu.playerTwo < 0 || MainMenu.playerTwo == device_id)
+        else if ((MainMenu.playerTwo < 0 && device_id != MainMenu.playerThree && device_id != MainMenu.playerFour) || MainMenu.playerTwo == device_id)
         {
             MainMenu.playerTwo = device_id;
             co<int, string, string> data = new co<int, string, string>(device_id, "2", "view-3");
             AirConsole.instance.SetCustomDeviceState(data);
         }
-        else if (MainMenu.playerThree < 0 || MainMenu.playerThree == device_id)
+        else if ((MainMenu.playerThree < 0 && device_id != MainMenu.playerFour) || MainMenu.playerThree == device_id)
         {
             MainMenu.playerThree = device_id;
             co<int, string, string> data = new co<int, string, string>(device_id, "3", "view-3");
@@ -80,7 +80,7 @@ public class HeroManager : MonoBehaviour
     {
         if (this == null)
         {
-            AirConsole.instance.onDisconnect += OnDisconnect;
+            AirConsole.instance.onDisconnect -= OnDisconnect;
             return;
         }
 
@@ -92,8 +92,8 @@ public class HeroManager : MonoBehaviour
                 if (device_id2 != MainMenu.playerTwo && device_id2 != MainMenu.playerThree && device_id2 != MainMenu.playerFour && device_id2 != device_id)
                 {
                     MainMenu.playerOne = device_id2;
-                    // OnConnect may give that phone a lower empty slot first; the state sent below
-                    // still says this slot.
+                    // OnConnect finds the phone in this slot and sends its state; the state below
+                    // says the same slot.
                     OnConnect(device_id2);
                     co<int, string, string> data = new co<int, string, string>(device_id2, "1", "view-3");
                     AirConsole.instance.SetCustomDeviceState(data);

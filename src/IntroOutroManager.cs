@@ -138,13 +138,15 @@ public class IntroOutroManager : MonoBehaviour {
                 else
                 {
                     LevelSelectManager.currentLevel = 1;
+                    LevelSelectManager.tutorialLevel = 1;
                 }
 
                 GameObject.Find("CanvasFade").GetComponent<TransitionManager>().FadeOut(null, sceneIndex, 0.5f);
+                SetPlayersView(isOutro ? "view-18" : "view-7");
 
                 if (GameObject.Find("Jukebox"))
                 {
-                    GameObject.Find("Jukebox").GetComponent<SongTransition>().TransitionEffect("Song01", 1.0f);
+                    GameObject.Find("Jukebox").GetComponent<SongTransition>().TransitionEffect(isOutro ? "Song01" : "World01", 1.0f);
                 }
             }
         }
@@ -152,31 +154,31 @@ public class IntroOutroManager : MonoBehaviour {
 
     void OnConnect(int device_id = 0)
     {
-        // If this component has been destroyed, the handler registers itself again and returns, so
-        // no slot is touched.
+        // If this component has been destroyed, the handler unregisters itself and returns, so no
+        // slot is touched.
         if (this == null)
         {
-            AirConsole.instance.onConnect += OnConnect;
+            AirConsole.instance.onConnect -= OnConnect;
             return;
         }
 
         // Passing -1 to SetActivePlayers is an AirConsole call that is run on every connect.
         AirConsole.instance.SetActivePlayers(-1);
-        // A device fills the first slot that is empty (-1) or already holds it. Calling this again
-        // for the same device keeps it in the same slot and does not take a second one.
-        if (MainMenu.playerOne < 0 || MainMenu.playerOne == device_id)
+        // A device keeps the slot it already holds, or else fills the first slot that is empty (-1).
+        // Calling this again for the same device does not take a second one.
+        if ((MainMenu.playerOne < 0 && device_id != MainMenu.playerTwo && device_id != MainMenu.playerThree && device_id != MainMenu.playerFour) || MainMenu.playerOne == device_id)
         {
             MainMenu.playerOne = device_id;
             var assignPlayerState = new { device = device_id, player = "1", view = "view-3" };
             AirConsole.instance.SetCustomDeviceState(assignPlayerState);
         }
-        else if (MainMenu.playerTwo < 0 || MainMenu.playerTwo == device_id)
+        else if ((MainMenu.playerTwo < 0 && device_id != MainMenu.playerThree && device_id != MainMenu.playerFour) || MainMenu.playerTwo == device_id)
         {
             MainMenu.playerTwo = device_id;
             var assignPlayerState = new { device = device_id, player = "2", view = "view-3" };
             AirConsole.instance.SetCustomDeviceState(assignPlayerState);
         }
-        else if (MainMenu.playerThree < 0 || MainMenu.playerThree == device_id)
+        else if ((MainMenu.playerThree < 0 && device_id != MainMenu.playerFour) || MainMenu.playerThree == device_id)
         {
             MainMenu.playerThree = device_id;
             var assignPlayerState = new { device = device_id, player = "3", view = "view-3" };
@@ -201,7 +203,7 @@ public class IntroOutroManager : MonoBehaviour {
     {
         if (this == null)
         {
-            AirConsole.instance.onDisconnect += OnDisconnect;
+            AirConsole.instance.onDisconnect -= OnDisconnect;
             return;
         }
 

@@ -70,9 +70,9 @@ public class LevelSelectManager : MonoBehaviour {
 
 	void OnConnect (int device_id = 0) {
 		// Handlers also run from SetPlayers and OnDisconnect; when this component is already
-		// destroyed, the handler re-subscribes and returns without assigning a slot.
+		// destroyed, the handler unsubscribes and returns without assigning a slot.
 		if (this == null) {
-			AirConsole.instance.onConnect += OnConnect;
+			AirConsole.instance.onConnect -= OnConnect;
 			return;
 		}
 
@@ -82,7 +82,7 @@ public class LevelSelectManager : MonoBehaviour {
 		
 		// Slots fill in order one to four; a free slot holds a negative id, and a device already
 		// seated keeps its slot, so calling this again for the same device only resends its state.
-		if (MainMenu.playerOne < 0 || MainMenu.playerOne == device_id) {
+		if ((MainMenu.playerOne < 0 && device_id != MainMenu.playerTwo && device_id != MainMenu.playerThree && device_id != MainMenu.playerFour) || MainMenu.playerOne == device_id) {
 			MainMenu.playerOne = device_id;
 			
 			var stateOne = new {
@@ -92,7 +92,7 @@ public class LevelSelectManager : MonoBehaviour {
 				view = levelGroup
 			};
 			AirConsole.instance.SetCustomDeviceState(stateOne);
-		} else if (MainMenu.playerTwo < 0 || MainMenu.playerTwo == device_id) {
+		} else if ((MainMenu.playerTwo < 0 && device_id != MainMenu.playerThree && device_id != MainMenu.playerFour) || MainMenu.playerTwo == device_id) {
 			MainMenu.playerTwo = device_id;
 
 			var stateTwo = new {
@@ -102,7 +102,7 @@ public class LevelSelectManager : MonoBehaviour {
 				view = levelGroup
 			};
 			AirConsole.instance.SetCustomDeviceState(stateTwo);
-		} else if (MainMenu.playerThree < 0 || MainMenu.playerThree == device_id) {
+		} else if ((MainMenu.playerThree < 0 && device_id != MainMenu.playerFour) || MainMenu.playerThree == device_id) {
 			MainMenu.playerThree = device_id;
 
 			var stateThree = new {
@@ -137,7 +137,7 @@ public class LevelSelectManager : MonoBehaviour {
 
 	void OnDisconnect(int device_id) {
 		if (this == null) {
-			AirConsole.instance.onDisconnect += OnDisconnect;
+			AirConsole.instance.onDisconnect -= OnDisconnect;
 			return;
 		}
 

@@ -423,7 +423,7 @@ public class MainMenu : MonoBehaviour
         {
             foreach (int id in AirConsole.instance.GetControllerDeviceIds())
             {
-                if (playerOne == -1)
+                if (playerOne == -1 && id != playerTwo && id != playerThree && id != playerFour)
                 {
                     playerOne = id;
                     var vJSON = new
@@ -433,7 +433,7 @@ public class MainMenu : MonoBehaviour
                     };
                     AirConsole.instance.SetCustomDeviceState(vJSON);
                 }
-                else if (playerTwo == -1 && id != playerOne)
+                else if (playerTwo == -1 && id != playerOne && id != playerThree && id != playerFour)
                 {
                     playerTwo = id;
                     var vJSON = new
@@ -443,7 +443,7 @@ public class MainMenu : MonoBehaviour
                     };
                     AirConsole.instance.SetCustomDeviceState(vJSON);
                 }
-                else if (playerThree == -1 && id != playerOne && id != playerTwo)
+                else if (playerThree == -1 && id != playerOne && id != playerTwo && id != playerFour)
                 {
                     playerThree = id;
                     var vJSON = new

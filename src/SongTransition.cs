@@ -52,8 +52,8 @@ public class SongTransition : MonoBehaviour {
       // dont destroy
       GameObject.DontDestroyOnLoad (gO);
     }
-    // if last name is empty
-    if (lastName == string.Empty) {
+    // if last name is empty and a song was asked for
+    if (lastName == string.Empty && songPrefabName != "Stop") {
       // not fading out
       fadingOut = false;
       // stop music
@@ -75,6 +75,11 @@ public class SongTransition : MonoBehaviour {
     }
     // while not transit
     while (transition) {
+      // if a later transition has taken over, give way to it and drop the unused prefab
+      if (lastName != songPrefabName) {
+        if (gO) Destroy (gO);
+        yield break;
+      }
       // if is fading out
       if (fadingOut) {
         // get percentage

@@ -310,6 +310,9 @@ public class MenuTests : GameTest
         Assert.Equal(-1, MainMenu.playerThree);
         Ac.Connect(6);
         Assert.Equal(6, MainMenu.playerThree);
+        Ac.Disconnect(1);
+        Engine.Run(3f);
+        Assert.Equal(new[] { -1, 5, 6, 4 }, new[] { MainMenu.playerOne, MainMenu.playerTwo, MainMenu.playerThree, MainMenu.playerFour });
     }
 
     [Theory]
@@ -389,6 +392,21 @@ public class MenuTests : GameTest
         Engine.Run(0.6f);
         Assert.Equal("Level 1", Scene);
         Assert.Equal(1, LevelSelectManager.currentLevel);
+    }
+
+    [Theory]
+    [InlineData("Intro")]
+    [InlineData("Hero")]
+    [InlineData("LevelSelector")]
+    public void Job9_10_11_ASceneStart_LeavesAPhoneInItsSlotWhenAnEarlierOneIsFree(string scene)
+    {
+        Boot(2, ("Cover", Scenes.Cover), ("Intro", Scenes.Intro), ("Hero", Scenes.Hero), ("LevelSelector", Scenes.LevelSelector));
+        Engine.Run(0.2f);
+        Ac.Disconnect(1);
+        SceneManager.LoadScene(scene);
+        Engine.Run(0.2f);
+        Assert.Equal(new[] { -1, 2 }, new[] { MainMenu.playerOne, MainMenu.playerTwo });
+        Assert.Equal("2", (string)Last(2)["player"]);
     }
 
     [Fact]
