@@ -128,20 +128,20 @@ public class SwitchManager : MonoBehaviour
 
 		int whichPlayerID = 0;
 
-		//Assign a player instance for 4 players
-		if (MainMenu.playerOne < 0 || MainMenu.playerOne == device_id) {
+		//Assign a player instance for 4 players; a device keeps the slot it already holds
+		if ((MainMenu.playerOne < 0 && device_id != MainMenu.playerTwo && device_id != MainMenu.playerThree && device_id != MainMenu.playerFour) || MainMenu.playerOne == device_id) {
 			MainMenu.playerOne = device_id;
 			whichPlayerID = 1;
 			// fourPlayers is sent as the string "True" or "False"; it is true when more than three
 			// controllers are connected.
 			var cmNumBol = new { device_id = device_id, player = "1", fourPlayers = (AirConsole.instance.GetControllerDeviceIds ().Count > 3).ToString (), view = "view-0" };
 			AirConsole.instance.SetCustomDeviceState (cmNumBol);
-		} else if (MainMenu.playerTwo < 0 || MainMenu.playerTwo == device_id) {
+		} else if ((MainMenu.playerTwo < 0 && device_id != MainMenu.playerThree && device_id != MainMenu.playerFour) || MainMenu.playerTwo == device_id) {
 			MainMenu.playerTwo = device_id;
 			whichPlayerID = 2;
 			var cmNumBol = new { device_id = device_id, player = "2", fourPlayers = (AirConsole.instance.GetControllerDeviceIds ().Count > 3).ToString (), view = "view-0" };
 			AirConsole.instance.SetCustomDeviceState (cmNumBol);
-		} else if (MainMenu.playerThree < 0 || MainMenu.playerThree == device_id) {
+		} else if ((MainMenu.playerThree < 0 && device_id != MainMenu.playerFour) || MainMenu.playerThree == device_id) {
 			MainMenu.playerThree = device_id;
 			whichPlayerID = 3;
 			var cmNumBol = new { device_id = device_id, player = "3", fourPlayers = (AirConsole.instance.GetControllerDeviceIds ().Count > 3).ToString (), view = "view-0" };

@@ -398,9 +398,10 @@ public class MenuTests : GameTest
     [InlineData("Intro")]
     [InlineData("Hero")]
     [InlineData("LevelSelector")]
-    public void Job9_10_11_ASceneStart_LeavesAPhoneInItsSlotWhenAnEarlierOneIsFree(string scene)
+    [InlineData("Level 1")]
+    public void Job9_10_11_12_ASceneStart_LeavesAPhoneInItsSlotWhenAnEarlierOneIsFree(string scene)
     {
-        Boot(2, ("Cover", Scenes.Cover), ("Intro", Scenes.Intro), ("Hero", Scenes.Hero), ("LevelSelector", Scenes.LevelSelector));
+        Boot(2, ("Cover", Scenes.Cover), ("Intro", Scenes.Intro), ("Hero", Scenes.Hero), ("LevelSelector", Scenes.LevelSelector), ("Level 1", Scenes.Level));
         Engine.Run(0.2f);
         Ac.Disconnect(1);
         SceneManager.LoadScene(scene);
