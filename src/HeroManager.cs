@@ -42,31 +42,31 @@ public class HeroManager : MonoBehaviour
         if ((MainMenu.playerOne < 0 && device_id != MainMenu.playerTwo && device_id != MainMenu.playerThree && device_id != MainMenu.playerFour) || MainMenu.playerOne == device_id) // checks if playerOne is
         {
             MainMenu.playerOne = device_id;                                      // not set or dc`ed
-            co<int, string, string> data = new co<int, string, string>(device_id, "1", "view-3");
+            var data = new { device = device_id, player = "1", view = "view-3" };
             AirConsole.instance.SetCustomDeviceState(data);
         }
         else if ((MainMenu.playerTwo < 0 && device_id != MainMenu.playerThree && device_id != MainMenu.playerFour) || MainMenu.playerTwo == device_id)
         {
             MainMenu.playerTwo = device_id;
-            co<int, string, string> data = new co<int, string, string>(device_id, "2", "view-3");
+            var data = new { device = device_id, player = "2", view = "view-3" };
             AirConsole.instance.SetCustomDeviceState(data);
         }
         else if ((MainMenu.playerThree < 0 && device_id != MainMenu.playerFour) || MainMenu.playerThree == device_id)
         {
             MainMenu.playerThree = device_id;
-            co<int, string, string> data = new co<int, string, string>(device_id, "3", "view-3");
+            var data = new { device = device_id, player = "3", view = "view-3" };
             AirConsole.instance.SetCustomDeviceState(data);
         }
         else if (MainMenu.playerFour < 0 || MainMenu.playerFour == device_id)
         {
             MainMenu.playerFour = device_id;
-            co<int, string, string> data = new co<int, string, string>(device_id, "4", "view-3");
+            var data = new { device = device_id, player = "4", view = "view-3" };
             AirConsole.instance.SetCustomDeviceState(data);
         }
         else // 5th player entered
         {
             // With all four slots full, the phone gets the spectator view.
-            cp<int, string, string> data = new cp<int, string, string>(device_id, "True", "view-7");
+            var data = new { device = device_id, spectator = "True", view = "view-7" };
             AirConsole.instance.SetCustomDeviceState(data);
         }
     }
@@ -95,7 +95,7 @@ public class HeroManager : MonoBehaviour
                     // OnConnect finds the phone in this slot and sends its state; the state below
                     // says the same slot.
                     OnConnect(device_id2);
-                    co<int, string, string> data = new co<int, string, string>(device_id2, "1", "view-3");
+                    var data = new { device = device_id2, player = "1", view = "view-3" };
                     AirConsole.instance.SetCustomDeviceState(data);
                     return;
                 }
@@ -111,7 +111,7 @@ public class HeroManager : MonoBehaviour
                 {
                     MainMenu.playerTwo = device_id2;
                     OnConnect(device_id2);
-                    co<int, string, string> data = new co<int, string, string>(device_id2, "2", "view-3");
+                    var data = new { device = device_id2, player = "2", view = "view-3" };
                     AirConsole.instance.SetCustomDeviceState(data);
                     return;
                 }
@@ -126,7 +126,7 @@ public class HeroManager : MonoBehaviour
                 {
                     MainMenu.playerThree = device_id2;
                     OnConnect(device_id2);
-                    co<int, string, string> data = new co<int, string, string>(device_id2, "3", "view-3");
+                    var data = new { device = device_id2, player = "3", view = "view-3" };
                     AirConsole.instance.SetCustomDeviceState(data);
                     return;
                 }
@@ -141,7 +141,7 @@ public class HeroManager : MonoBehaviour
                 {
                     MainMenu.playerFour = device_id2;
                     OnConnect(device_id2);
-                    co<int, string, string> data = new co<int, string, string>(device_id2, "4", "view-3");
+                    var data = new { device = device_id2, player = "4", view = "view-3" };
                     AirConsole.instance.SetCustomDeviceState(data);
                     return;
                 }
@@ -183,31 +183,31 @@ public class HeroManager : MonoBehaviour
             {
                 if (MainMenu.playerOne == device_id)
                 {
-                    cr<int, string, bool, string> data = new cr<int, string, bool, string>(device_id, "1",
-                        (AirConsole.instance.GetControllerDeviceIds().Count > 3), viewName);
+                    var data = new { device = device_id, player = "1",
+                        fourPlayers = (AirConsole.instance.GetControllerDeviceIds().Count > 3), view = viewName };
                     AirConsole.instance.SetCustomDeviceState(data);
                 }
                 else if (MainMenu.playerTwo == device_id)
                 {
-                    cr<int, string, bool, string> data = new cr<int, string, bool, string>(device_id, "2",
-                        (AirConsole.instance.GetControllerDeviceIds().Count > 3), viewName);
+                    var data = new { device = device_id, player = "2",
+                        fourPlayers = (AirConsole.instance.GetControllerDeviceIds().Count > 3), view = viewName };
                     AirConsole.instance.SetCustomDeviceState(data);
                 }
                 else if (MainMenu.playerThree == device_id)
                 {
-                    cr<int, string, bool, string> data = new cr<int, string, bool, string>(device_id, "3",
-                        (AirConsole.instance.GetControllerDeviceIds().Count > 3), viewName);
+                    var data = new { device = device_id, player = "3",
+                        fourPlayers = (AirConsole.instance.GetControllerDeviceIds().Count > 3), view = viewName };
                     AirConsole.instance.SetCustomDeviceState(data);
                 }
                 else if (MainMenu.playerFour == device_id)
                 {
-                    cr<int, string, bool, string> data = new cr<int, string, bool, string>(device_id, "4",
-                        (AirConsole.instance.GetControllerDeviceIds().Count > 3), viewName);
+                    var data = new { device = device_id, player = "4",
+                        fourPlayers = (AirConsole.instance.GetControllerDeviceIds().Count > 3), view = viewName };
                     AirConsole.instance.SetCustomDeviceState(data);
                 }
                 else // 5th player entered
                 {
-                    cp<int, string, string> data = new cp<int, string, string>(device_id, "True", "view-7");
+                    var data = new { device = device_id, spectator = "True", view = "view-7" };
                     AirConsole.instance.SetCustomDeviceState(data);
                 }
             }
