@@ -340,25 +340,25 @@ public class PlayerMovement : MonoBehaviour
         // This gives the animator one frame to enter its Morph state; without it the loop below
         // could end at once.
         yield return null;
-        var status = pushAnimator;
+        var animator = pushAnimator;
         switch (target)
         {
             case Transformation.MorphModes.Weight:
-                status = weightAnimator;
+                animator = weightAnimator;
                 break ;
             case Transformation.MorphModes.Jump:
-                status = jumpAnimator;
+                animator = jumpAnimator;
                 break ;
             case Transformation.MorphModes.Bridge:
-                status = bridgeAnimator;
+                animator = bridgeAnimator;
                 // An active bridge drops before the morph finishes.
                 DetachBridge();
                 break ;
         }
-        var stateName = status.GetCurrentAnimatorStateInfo(0);
-        while (stateName.IsName("Base.Morph"))
+        var stateInfo = animator.GetCurrentAnimatorStateInfo(0);
+        while (stateInfo.IsName("Base.Morph"))
         {
-            stateName = status.GetCurrentAnimatorStateInfo(0);
+            stateInfo = animator.GetCurrentAnimatorStateInfo(0);
             yield return null;
         }
         // A death during the morph skips TransformNow. morphing stays true here; only SetMorph
@@ -1926,12 +1926,12 @@ public class PlayerMovement : MonoBehaviour
                                         return ;
                                     }
                                 }
-                                var s = hitA.transform.parent.position.y;
+                                var surfaceHeight = hitA.transform.parent.position.y;
                                 if (hitA.transform.CompareTag(Tags.PLAYER))
-                                    s = hitA.transform.position.y;
+                                    surfaceHeight = hitA.transform.position.y;
                                 // True when the landing block sits at the same whole-unit height
                                 // as the block under the player (player y minus one).
-                                if (Mathf.Round(s) == Mathf.Round(transform.position.y - 1f))
+                                if (Mathf.Round(surfaceHeight) == Mathf.Round(transform.position.y - 1f))
                                 {
                                     newPosition = transform.position + Vector3.right * pInput.HAxis * 2f;
                                     newPosition.y = hitA.transform.parent.position.y + 1f;
@@ -2419,27 +2419,27 @@ public class PlayerMovement : MonoBehaviour
     {
         yield return new WaitForEndOfFrame();
         var timer = Time.time + 0.7f;
-        var status = pushAnimator;
+        var animator = pushAnimator;
         switch (transformation.MorphMode)
         {
             case Transformation.MorphModes.Weight:
-                status = weightAnimator;
+                animator = weightAnimator;
                 break ;
             case Transformation.MorphModes.Jump:
-                status = jumpAnimator;
+                animator = jumpAnimator;
                 break ;
             case Transformation.MorphModes.Bridge:
-                status = bridgeAnimator;
+                animator = bridgeAnimator;
                 break ;
         }
-        var stateName = new AnimatorStateInfo();
+        var stateInfo = new AnimatorStateInfo();
         // With the animator inactive, the state stays default and only the timer holds the wait.
-        if (status.gameObject.activeSelf)
-            stateName = status.GetCurrentAnimatorStateInfo(0);
-        while (stateName.IsName("Base.Death") || timer > Time.time)
+        if (animator.gameObject.activeSelf)
+            stateInfo = animator.GetCurrentAnimatorStateInfo(0);
+        while (stateInfo.IsName("Base.Death") || timer > Time.time)
         {
-            if (status.gameObject.activeSelf)
-                stateName = status.GetCurrentAnimatorStateInfo(0);
+            if (animator.gameObject.activeSelf)
+                stateInfo = animator.GetCurrentAnimatorStateInfo(0);
             yield return new WaitForEndOfFrame();
         }
         Camera.main.GetComponent<SwitchManager>().ShowAd();

@@ -134,27 +134,27 @@ public class SwitchManager : MonoBehaviour
 			whichPlayerID = 1;
 			// fourPlayers is sent as the string "True" or "False"; it is true when more than three
 			// controllers are connected.
-			var cmNumBol = new { device_id = device_id, player = "1", fourPlayers = (AirConsole.instance.GetControllerDeviceIds ().Count > 3).ToString (), view = "view-0" };
-			AirConsole.instance.SetCustomDeviceState (cmNumBol);
+			var playerState = new { device_id = device_id, player = "1", fourPlayers = (AirConsole.instance.GetControllerDeviceIds ().Count > 3).ToString (), view = "view-0" };
+			AirConsole.instance.SetCustomDeviceState (playerState);
 		} else if ((MainMenu.playerTwo < 0 && device_id != MainMenu.playerThree && device_id != MainMenu.playerFour) || MainMenu.playerTwo == device_id) {
 			MainMenu.playerTwo = device_id;
 			whichPlayerID = 2;
-			var cmNumBol = new { device_id = device_id, player = "2", fourPlayers = (AirConsole.instance.GetControllerDeviceIds ().Count > 3).ToString (), view = "view-0" };
-			AirConsole.instance.SetCustomDeviceState (cmNumBol);
+			var playerState = new { device_id = device_id, player = "2", fourPlayers = (AirConsole.instance.GetControllerDeviceIds ().Count > 3).ToString (), view = "view-0" };
+			AirConsole.instance.SetCustomDeviceState (playerState);
 		} else if ((MainMenu.playerThree < 0 && device_id != MainMenu.playerFour) || MainMenu.playerThree == device_id) {
 			MainMenu.playerThree = device_id;
 			whichPlayerID = 3;
-			var cmNumBol = new { device_id = device_id, player = "3", fourPlayers = (AirConsole.instance.GetControllerDeviceIds ().Count > 3).ToString (), view = "view-0" };
-			AirConsole.instance.SetCustomDeviceState (cmNumBol);
+			var playerState = new { device_id = device_id, player = "3", fourPlayers = (AirConsole.instance.GetControllerDeviceIds ().Count > 3).ToString (), view = "view-0" };
+			AirConsole.instance.SetCustomDeviceState (playerState);
 		} else if (MainMenu.playerFour < 0 || MainMenu.playerFour == device_id) {
 			MainMenu.playerFour = device_id;
 			whichPlayerID = 4;
-			var cmNumBol = new { device_id = device_id, player = "4", fourPlayers = (AirConsole.instance.GetControllerDeviceIds ().Count > 3).ToString (), view = "view-0" };
-			AirConsole.instance.SetCustomDeviceState (cmNumBol);
+			var playerState = new { device_id = device_id, player = "4", fourPlayers = (AirConsole.instance.GetControllerDeviceIds ().Count > 3).ToString (), view = "view-0" };
+			AirConsole.instance.SetCustomDeviceState (playerState);
 		} else {
 			// A fifth or later device becomes a spectator and gets no character.
-			var cmBol = new { device_id = device_id, spectator = "True", view = "view-7" };
-			AirConsole.instance.SetCustomDeviceState (cmBol);
+			var spectatorState = new { device_id = device_id, spectator = "True", view = "view-7" };
+			AirConsole.instance.SetCustomDeviceState (spectatorState);
 		}
 
 		// Every device's state is rewritten so all phones agree after the slot change.
@@ -200,8 +200,8 @@ public class SwitchManager : MonoBehaviour
 								// OnConnect runs first and may place the device in a lower free
 								// slot, then the state below forces the slot number chosen here.
 								OnConnect (dev_id);
-								var cmNumBol = new { device_id = dev_id, player = "1", fourPlayers = (AirConsole.instance.GetControllerDeviceIds ().Count > 3).ToString (), view = "view-0" };
-								AirConsole.instance.SetCustomDeviceState (cmNumBol);
+								var playerState = new { device_id = dev_id, player = "1", fourPlayers = (AirConsole.instance.GetControllerDeviceIds ().Count > 3).ToString (), view = "view-0" };
+								AirConsole.instance.SetCustomDeviceState (playerState);
 								SetPlayersView ("view-0");
 
 								return;
@@ -223,8 +223,8 @@ public class SwitchManager : MonoBehaviour
 								MainMenu.playerTwo = dev_id;
 
 								OnConnect (dev_id);
-								var cmNumBol = new { device_id = dev_id, player = "2", fourPlayers = (AirConsole.instance.GetControllerDeviceIds ().Count > 3).ToString (), view = "view-0" };
-								AirConsole.instance.SetCustomDeviceState (cmNumBol);
+								var playerState = new { device_id = dev_id, player = "2", fourPlayers = (AirConsole.instance.GetControllerDeviceIds ().Count > 3).ToString (), view = "view-0" };
+								AirConsole.instance.SetCustomDeviceState (playerState);
 								SetPlayersView ("view-0");
 
 								return;
@@ -245,8 +245,8 @@ public class SwitchManager : MonoBehaviour
 								MainMenu.playerThree = dev_id;
 
 								OnConnect (dev_id);
-								var cmNumBol = new { device_id = dev_id, player = "3", fourPlayers = (AirConsole.instance.GetControllerDeviceIds ().Count > 3).ToString (), view = "view-0" };
-								AirConsole.instance.SetCustomDeviceState (cmNumBol);
+								var playerState = new { device_id = dev_id, player = "3", fourPlayers = (AirConsole.instance.GetControllerDeviceIds ().Count > 3).ToString (), view = "view-0" };
+								AirConsole.instance.SetCustomDeviceState (playerState);
 								SetPlayersView ("view-0");
 
 								return;
@@ -267,8 +267,8 @@ public class SwitchManager : MonoBehaviour
 								MainMenu.playerFour = dev_id;
 
 								OnConnect (dev_id);
-								var cmNumBol = new { device_id = dev_id, player = "4", fourPlayers = (AirConsole.instance.GetControllerDeviceIds ().Count > 3).ToString (), view = "view-0" };
-								AirConsole.instance.SetCustomDeviceState (cmNumBol);
+								var playerState = new { device_id = dev_id, player = "4", fourPlayers = (AirConsole.instance.GetControllerDeviceIds ().Count > 3).ToString (), view = "view-0" };
+								AirConsole.instance.SetCustomDeviceState (playerState);
 								SetPlayersView ("view-0");
 
 								return;
@@ -320,22 +320,22 @@ public class SwitchManager : MonoBehaviour
 			if (AirConsole.instance.IsAirConsoleUnityPluginReady () && AirConsole.instance.GetControllerDeviceIds ().Count > 0) {
 				foreach (int device_id in AirConsole.instance.GetControllerDeviceIds ()) {
 					if (MainMenu.playerOne == device_id) {
-						var cmNumBol = new { device_id = device_id, player = "1", fourPlayers = (AirConsole.instance.GetControllerDeviceIds ().Count > 3).ToString (), view = viewName };
-						AirConsole.instance.SetCustomDeviceState (cmNumBol);
+						var playerState = new { device_id = device_id, player = "1", fourPlayers = (AirConsole.instance.GetControllerDeviceIds ().Count > 3).ToString (), view = viewName };
+						AirConsole.instance.SetCustomDeviceState (playerState);
 					} else if (MainMenu.playerTwo == device_id) {
-						var cmNumBol = new { device_id = device_id, player = "2", fourPlayers = (AirConsole.instance.GetControllerDeviceIds ().Count > 3).ToString (), view = viewName };
-						AirConsole.instance.SetCustomDeviceState (cmNumBol);
+						var playerState = new { device_id = device_id, player = "2", fourPlayers = (AirConsole.instance.GetControllerDeviceIds ().Count > 3).ToString (), view = viewName };
+						AirConsole.instance.SetCustomDeviceState (playerState);
 					} else if (MainMenu.playerThree == device_id) {
-						var cmNumBol = new { device_id = device_id, player = "3", fourPlayers = (AirConsole.instance.GetControllerDeviceIds ().Count > 3).ToString (), view = viewName };
-						AirConsole.instance.SetCustomDeviceState (cmNumBol);
+						var playerState = new { device_id = device_id, player = "3", fourPlayers = (AirConsole.instance.GetControllerDeviceIds ().Count > 3).ToString (), view = viewName };
+						AirConsole.instance.SetCustomDeviceState (playerState);
 					} else if (MainMenu.playerFour == device_id) {
-						var cmNumBol = new { device_id = device_id, player = "4", fourPlayers = (AirConsole.instance.GetControllerDeviceIds ().Count > 3).ToString (), view = viewName };
-						AirConsole.instance.SetCustomDeviceState (cmNumBol);
+						var playerState = new { device_id = device_id, player = "4", fourPlayers = (AirConsole.instance.GetControllerDeviceIds ().Count > 3).ToString (), view = viewName };
+						AirConsole.instance.SetCustomDeviceState (playerState);
 					} else {
 						// Devices without a slot always get the spectator view, whatever viewName
 						// asks for.
-						var cmBol = new { device_id = device_id, spectator = "True", view = "view-7" };
-						AirConsole.instance.SetCustomDeviceState (cmBol);
+						var spectatorState = new { device_id = device_id, spectator = "True", view = "view-7" };
+						AirConsole.instance.SetCustomDeviceState (spectatorState);
 					}
 				}
 			}
@@ -404,26 +404,26 @@ public class SwitchManager : MonoBehaviour
 	{
 		if (MainMenu.playerOne != -1) {
 			string uid = AirConsole.instance.GetUID (MainMenu.playerOne);
-			var levelIDLevel = new { tutorial = tutorialID };
-			AirConsole.instance.StorePersistentData ("Tutorial", JToken.FromObject (levelIDLevel), uid);
+			var tutorialNumber = new { tutorial = tutorialID };
+			AirConsole.instance.StorePersistentData ("Tutorial", JToken.FromObject (tutorialNumber), uid);
 		}
 
 		if (MainMenu.playerTwo != -1) {
 			string uid = AirConsole.instance.GetUID (MainMenu.playerTwo);
-			var levelIDLevel = new { tutorial = tutorialID };
-			AirConsole.instance.StorePersistentData ("Tutorial", JToken.FromObject (levelIDLevel), uid);
+			var tutorialNumber = new { tutorial = tutorialID };
+			AirConsole.instance.StorePersistentData ("Tutorial", JToken.FromObject (tutorialNumber), uid);
 		}
 
 		if (MainMenu.playerThree != -1) {
 			string uid = AirConsole.instance.GetUID (MainMenu.playerThree);
-			var levelIDLevel = new { tutorial = tutorialID };
-			AirConsole.instance.StorePersistentData ("Tutorial", JToken.FromObject (levelIDLevel), uid);
+			var tutorialNumber = new { tutorial = tutorialID };
+			AirConsole.instance.StorePersistentData ("Tutorial", JToken.FromObject (tutorialNumber), uid);
 		}
 
 		if (MainMenu.playerFour != -1) {
 			string uid = AirConsole.instance.GetUID (MainMenu.playerFour);
-			var levelIDLevel = new { tutorial = tutorialID };
-			AirConsole.instance.StorePersistentData ("Tutorial", JToken.FromObject (levelIDLevel), uid);
+			var tutorialNumber = new { tutorial = tutorialID };
+			AirConsole.instance.StorePersistentData ("Tutorial", JToken.FromObject (tutorialNumber), uid);
 		}
 	}
 
@@ -461,9 +461,9 @@ public class SwitchManager : MonoBehaviour
 	public void ShowPremium()
 	{
 		if (AirConsole.instance != null) {
-			var premiumBoolean = new { premium = true };
+			var premiumState = new { premium = true };
 			// Sent to every device, not just one player.
-			AirConsole.instance.Broadcast (premiumBoolean);
+			AirConsole.instance.Broadcast (premiumState);
 		}
 	}
 
@@ -521,9 +521,9 @@ public class SwitchManager : MonoBehaviour
 
 			//We need to signal the player who is controlled by the main device, it is safe to turn off the nubs and this player is now off duty.
 			if (AirConsole.instance != null) {
-				var cmNum = new { state = 100 };
+				var offDutyState = new { state = 100 };
 				// State 100 tells the controller this character is no longer under its control.
-				AirConsole.instance.Message (pInput.GetACID (), cmNum);
+				AirConsole.instance.Message (pInput.GetACID (), offDutyState);
 			}
 
 			//Clear the control of the active controlled Player, this now indicates for the game to hold the character in place until something else happens

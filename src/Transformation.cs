@@ -85,8 +85,8 @@ public class Transformation : MonoBehaviour
 	public void OnMorphing(int device_id, string game_id, string morph_name)
 	{
 		if (AirConsole.instance != null) {
-			var custNumStrStr = new { device_id, game_id, morph_name };
-			AirConsole.instance.SetCustomDeviceState (custNumStrStr);
+			var morphState = new { device_id, game_id, morph_name };
+			AirConsole.instance.SetCustomDeviceState (morphState);
 		}
 	}
 

@@ -86,7 +86,7 @@ public class WindManager : MonoBehaviour {
     RaycastHit2D [] hits = Physics2D.RaycastAll (transform.position, windDirection, 100, interactiveLayers);
     if (hits.Length > 0) {
       float hitFirstDistance = -1;
-      Vector3 hitFisrtPoint = Vector3.zero;
+      Vector3 hitFirstPoint = Vector3.zero;
       //Find where to stop the wind
       int currentPlayer = 1;
       foreach (var hit in hits) {
@@ -106,11 +106,11 @@ public class WindManager : MonoBehaviour {
           } else if (hitFirstDistance == -1) {
             current.GetComponent <PlayerMovement> ().Unwind ();
             hitFirstDistance = hit.distance;
-            hitFisrtPoint = hit.point;
+            hitFirstPoint = hit.point;
           }
         } else if (hitFirstDistance == -1) {
           hitFirstDistance = hit.distance;
-          hitFisrtPoint = hit.point;
+          hitFirstPoint = hit.point;
         }
       }
       // Only light players hit: nothing blocks the draft, as when nothing is hit.
