@@ -48,17 +48,17 @@ public class LaserManager : MonoBehaviour
         laserDirection = Vector3.right;
         cannon.rotation = Quaternion.Euler(0, 0, 0);
 
-        switch ((int)currentDirection)
+        switch (currentDirection)
         {
-            case (int)Directions.Up:
+            case Directions.Up:
                 cannon.rotation = Quaternion.Euler(0, 0, 90);
                 laserDirection = Vector3.up;
                 break;
-            case (int)Directions.Left:
+            case Directions.Left:
                 cannon.rotation = Quaternion.Euler(0, 0, 180);
                 laserDirection = -Vector3.right;
                 break;
-            case (int)Directions.Down:
+            case Directions.Down:
                 cannon.rotation = Quaternion.Euler(0, 0, 270);
                 laserDirection = -Vector3.up;
                 break;
@@ -76,24 +76,24 @@ public class LaserManager : MonoBehaviour
         {
             currentPlacement = surfacePlacement;
 
-            switch ((int)currentPlacement)
+            switch (currentPlacement)
             {
-                case (int)Directions.Up:
+                case Directions.Up:
                     transform.rotation = Quaternion.Euler(0, 0, 180);
                     transform.Find("ShadowSprite").GetComponent<SpriteRenderer>().enabled = false;
                     // On a ceiling the height is rounded and then moved up by 0.16 units, and the
                     // rounding below skips the 180-degree case so that offset is kept.
                     transform.position = new Vector3(transform.position.x, Mathf.RoundToInt(transform.position.y) + 0.16f, transform.position.z);
                     break;
-                case (int)Directions.Right:
+                case Directions.Right:
                     transform.rotation = Quaternion.Euler(0, 0, 90);
                     transform.Find("ShadowSprite").GetComponent<SpriteRenderer>().enabled = false;
                     break;
-                case (int)Directions.Left:
+                case Directions.Left:
                     transform.rotation = Quaternion.Euler(0, 0, 270);
                     transform.Find("ShadowSprite").GetComponent<SpriteRenderer>().enabled = false;
                     break;
-                case (int)Directions.Down:
+                case Directions.Down:
                     transform.rotation = Quaternion.Euler(0, 0, 0);
                     break;
             }
@@ -120,11 +120,9 @@ public class LaserManager : MonoBehaviour
         RaycastHit2D hit = Physics2D.Raycast(transform.position, laserDirection, 100f, interactiveLayers);
         if(hit.transform != null)
         {
-            float distance = hit.distance;
-
             var main = beam.main;
 
-            float currentDistance = distance;
+            float currentDistance = hit.distance;
 
             // Lifetime and particle count grow with distance. For example, at 5.7 units with
             // limiter 5.7, lifetime is 1 and maxParticles is 1000.
@@ -143,11 +141,9 @@ public class LaserManager : MonoBehaviour
         }
         else
         {
-            float distance = 30;
-
             var main = beam.main;
 
-            float currentDistance = distance;
+            float currentDistance = 30;
 
             main.startLifetime = currentDistance / laserLimiter;
 

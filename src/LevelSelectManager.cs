@@ -335,8 +335,7 @@ public class LevelSelectManager : MonoBehaviour {
 							youAreHere.localPosition = Vector3.zero;
 						}
 
-						string levelView = levelGroup;
-						SetPlayersView (levelView);
+						SetPlayersView (levelGroup);
 					} 
 
 					if (button == "fwd") {
@@ -350,8 +349,7 @@ public class LevelSelectManager : MonoBehaviour {
 							youAreHere.localPosition = Vector3.zero;
 						}
 						
-						string levelView = levelGroup;
-						SetPlayersView (levelView);
+						SetPlayersView (levelGroup);
 					} 
 
 					if (button.Contains("level")) {

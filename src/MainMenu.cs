@@ -646,9 +646,8 @@ public class MainMenu : MonoBehaviour
             // Start always begins a new game from level 1, ignoring saved progress.
             LevelSelectManager.currentLevel = 1;
 
-            int curLevel;
             // A new game loads the scene right after this menu in the build order.
-            curLevel = SceneUtility.GetBuildIndexByScenePath(SceneManager.GetActiveScene().path) + 1;
+            int curLevel = SceneUtility.GetBuildIndexByScenePath(SceneManager.GetActiveScene().path) + 1;
             GameObject.Find("CanvasFade").GetComponent<TransitionManager>().FadeOut(null, curLevel);
         }
         else if (buttonCommand == "continue" && !starting)

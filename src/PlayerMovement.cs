@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine.SceneManagement;
 using UnityEngine;
-using PlayerAnimations = PlayerMovement.AnimationType;
 
 /// <summary>
 /// Grid movement for one player. Each move is one or two timed legs between whole-unit cells, often
@@ -226,8 +225,7 @@ public class PlayerMovement : MonoBehaviour
             {
                 if (verticalBinder.CompareTag(Tags.PUSHABLE_OBJECT))
                 {
-                    var p = verticalBinder.position.y + verticalBinderHeight;
-                    transform.position = new Vector2(transform.position.x, p);
+                    transform.position = new Vector2(transform.position.x, verticalBinder.position.y + verticalBinderHeight);
                 }
                 else
                     transform.position = new Vector2(transform.position.x, verticalBinder.position.y + 1f);
@@ -372,8 +370,7 @@ public class PlayerMovement : MonoBehaviour
     {
         if (pushAnimator.gameObject.activeSelf)
         {
-            var animator = pushAnimator;
-            if (animator.GetCurrentAnimatorStateInfo(0).IsName("Base.Push"))
+            if (pushAnimator.GetCurrentAnimatorStateInfo(0).IsName("Base.Push"))
                 return true;
         }
         return false;
@@ -383,7 +380,7 @@ public class PlayerMovement : MonoBehaviour
     /// Ignored while morphing, and while dead except at the level exit. The animator is chosen from
     /// the current mode.
     /// </summary>
-    void SetAnimationValue(string parameter, PlayerAnimations id)
+    void SetAnimationValue(string parameter, AnimationType id)
     {
         if (morphing || (dead && !AtLevelExit))
             return;
@@ -404,7 +401,7 @@ public class PlayerMovement : MonoBehaviour
         // Setting Jump schedules CanJump false for the end of the frame. Callers then start
         // SetCanJump(true, false), which sets it true at once, so CanJump stays true for the rest
         // of that frame only.
-        if (id == PlayerAnimations.Jump)
+        if (id == AnimationType.Jump)
             StartCoroutine(SetCanJump(false, true));
     }
 
@@ -678,7 +675,7 @@ public class PlayerMovement : MonoBehaviour
             // Start and top are both the current position, and newPosition equals fallPosition, so
             // the sum is just the drop height. A 3-unit drop gives 3 / 1.7 ≈ 1.76.
             newPosition = fallPosition;
-            movementMagnitude = (float)(newPosition - fallPosition).magnitude;
+            movementMagnitude = (newPosition - fallPosition).magnitude;
             movementMagnitude += (fallPosition - topPosition).magnitude;
             movementMagnitude += (topPosition - oldPosition).magnitude;
             movementMagnitude /= checkDistance;
@@ -704,7 +701,7 @@ public class PlayerMovement : MonoBehaviour
             state = MorphState.Activating;
             oldPosition = transform.position;
             newPosition = oldPosition + Vector3.right * lastDirection;
-            movementMagnitude = (float)(newPosition - oldPosition).magnitude;
+            movementMagnitude = (newPosition - oldPosition).magnitude;
             pushMoveDuration = pushDuration;
             currMoveDuration = pushMoveDuration;
             Vector2 boxSize = new Vector2(0.2f, 0.2f);
@@ -828,7 +825,7 @@ public class PlayerMovement : MonoBehaviour
             lastDirection = windDirection;
             oldPosition = transform.position;
             newPosition = oldPosition + Vector3.right * lastDirection;
-            movementMagnitude = (float)(newPosition - oldPosition).magnitude;
+            movementMagnitude = (newPosition - oldPosition).magnitude;
             // Wind step duration: windDuration 10 gives 0.5 s per unit. When there is no ground
             // directly ahead, moveDuration replaces it, so walking off an edge runs at normal
             // speed.
@@ -1054,7 +1051,7 @@ public class PlayerMovement : MonoBehaviour
                     transform.position = newPosition;
                     oldPosition = newPosition;
                     newPosition = fallPosition;
-                    movementMagnitude = (float)(newPosition - oldPosition).magnitude;
+                    movementMagnitude = (newPosition - oldPosition).magnitude;
                     fallPosition = Vector3.zero;
                     // Fall legs run faster: 0.2 / 1.4 ≈ 0.143 s per unit. Bridge and Jump keep
                     // their current duration unless the state is already Inactive.
@@ -1083,7 +1080,7 @@ public class PlayerMovement : MonoBehaviour
                         else
                             oldPosition.y = verticalBinder.position.y + 1f;
                         transform.position = oldPosition;
-                        movementMagnitude = (float)(newPosition - oldPosition).magnitude;
+                        movementMagnitude = (newPosition - oldPosition).magnitude;
                         if (nextBinder != null)
                         {
                             verticalBinder = nextBinder;
@@ -1386,7 +1383,7 @@ public class PlayerMovement : MonoBehaviour
                     fallPosition = transform.position + Vector3.right * pInput.HAxis * 0.25f + Vector3.up * 1.5f;
                     // Path: up 1, then to 0.25 across and 1.5 up, then to one across and 1 up. (1
                     // + 0.56 + 0.90) / 1.7 ≈ 1.45.
-                    movementMagnitude = (float)(newPosition - fallPosition).magnitude;
+                    movementMagnitude = (newPosition - fallPosition).magnitude;
                     movementMagnitude += (fallPosition - topPosition).magnitude;
                     movementMagnitude += (topPosition - oldPosition).magnitude;
                     movementMagnitude /= checkDistance;
@@ -1401,7 +1398,7 @@ public class PlayerMovement : MonoBehaviour
                     topPosition = transform.position + Vector3.up;
                     newPosition = transform.position + Vector3.up + Vector3.right * pInput.HAxis * 1f;
                     fallPosition = transform.position + Vector3.right * pInput.HAxis * 0.25f + Vector3.up * 1.5f;
-                    movementMagnitude = (float)(newPosition - fallPosition).magnitude;
+                    movementMagnitude = (newPosition - fallPosition).magnitude;
                     movementMagnitude += (fallPosition - topPosition).magnitude;
                     movementMagnitude += (topPosition - oldPosition).magnitude;
                     movementMagnitude /= checkDistance;
@@ -1562,7 +1559,7 @@ public class PlayerMovement : MonoBehaviour
                         }
                     }
                 }
-                movementMagnitude = (float)(newPosition - fallPosition).magnitude;
+                movementMagnitude = (newPosition - fallPosition).magnitude;
                 movementMagnitude += (fallPosition - topPosition).magnitude;
                 movementMagnitude += (topPosition - oldPosition).magnitude;
                 movementMagnitude /= checkDistance;
@@ -1745,7 +1742,7 @@ public class PlayerMovement : MonoBehaviour
                         // One unit across; the ground probe below may change the height or add a
                         // fall leg.
                         newPosition = transform.position + Vector3.right * pInput.HAxis * 1f;
-                        movementMagnitude = (float)(newPosition - oldPosition).magnitude;
+                        movementMagnitude = (newPosition - oldPosition).magnitude;
                     }
                     // Ground at the destination: one unit across and 0.75 down.
                     var rightDD = Physics2D.OverlapBox(transform.position - Vector3.up * 0.75f + Vector3.right * pInput.HAxis, boxSize, 0f, mask);
@@ -2013,7 +2010,7 @@ public class PlayerMovement : MonoBehaviour
                                             }
                                         }
                                     }
-                                    movementMagnitude = (float)(newPosition - fallPosition).magnitude;
+                                    movementMagnitude = (newPosition - fallPosition).magnitude;
                                     movementMagnitude += (fallPosition - oldPosition).magnitude;
                                     movementMagnitude /= checkDistance;
                                 }
@@ -2100,7 +2097,7 @@ public class PlayerMovement : MonoBehaviour
                                             }
                                         }
                                     }
-                                    movementMagnitude = (float)(newPosition - fallPosition).magnitude;
+                                    movementMagnitude = (newPosition - fallPosition).magnitude;
                                     movementMagnitude += (fallPosition - topPosition).magnitude;
                                     movementMagnitude += (topPosition - oldPosition).magnitude;
                                     movementMagnitude /= checkDistance;
@@ -2118,7 +2115,7 @@ public class PlayerMovement : MonoBehaviour
                                 SFX.PlayAudio("Jump");
                                 fallPosition = transform.position + Vector3.right * pInput.HAxis * 2f;
                                 topPosition = transform.position + Vector3.right * pInput.HAxis + Vector3.up * 1.5f;
-                                movementMagnitude = (float)(newPosition - fallPosition).magnitude;
+                                movementMagnitude = (newPosition - fallPosition).magnitude;
                                 movementMagnitude += (fallPosition - topPosition).magnitude;
                                 movementMagnitude += (topPosition - oldPosition).magnitude;
                                 movementMagnitude /= heightImportance;
@@ -2226,7 +2223,7 @@ public class PlayerMovement : MonoBehaviour
                                         fallPosition = newPosition;
                                         newPosition = transform.position + Vector3.right * pInput.HAxis * 1f - Vector3.up;
                                         topPosition = transform.position + Vector3.right * pInput.HAxis * 0.75f + Vector3.up * 0.5f;
-                                        movementMagnitude = (float)(newPosition - fallPosition).magnitude;
+                                        movementMagnitude = (newPosition - fallPosition).magnitude;
                                         movementMagnitude += (fallPosition - topPosition).magnitude;
                                         movementMagnitude += (topPosition - oldPosition).magnitude;
                                         movementMagnitude /= checkDistance;
@@ -2343,7 +2340,7 @@ public class PlayerMovement : MonoBehaviour
                                     isFalling = true;
                                     newPosition = transform.position + Vector3.right * pInput.HAxis * 1f - Vector3.up;
                                     topPosition = transform.position + Vector3.right * pInput.HAxis * 0.75f + Vector3.up * 0.5f;
-                                    movementMagnitude = (float)(newPosition - fallPosition).magnitude;
+                                    movementMagnitude = (newPosition - fallPosition).magnitude;
                                     movementMagnitude += (fallPosition - topPosition).magnitude;
                                     movementMagnitude += (topPosition - oldPosition).magnitude;
                                     movementMagnitude /= checkDistance;
