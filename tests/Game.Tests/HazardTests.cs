@@ -5,7 +5,7 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// Jobs 22 to 26 and 29: weight platform, wind, laser, enemy, fly and shadows, in levels built as a
+/// Weight platform, wind, laser, enemy, fly and shadows, in levels built as a
 /// scene holds them and driven by phones (or the keyboard without AirConsole).
 /// </summary>
 public class HazardTests : GameTest
@@ -54,7 +54,7 @@ public class HazardTests : GameTest
         return go.transform;
     }
 
-    // ---- 22 weight platform ----
+    // ---- weight platform ----
 
     /// <summary>Ground at y 3 left of a size-2 platform (cells 3, 4), a wall at (5, 4), the floor
     /// below it at y 0 and a lower way out on the right at y 1; all raised by y.</summary>
@@ -77,7 +77,7 @@ public class HazardTests : GameTest
     }
 
     [Fact]
-    public void Job22_WeightPlatform_SinksUnderItsSizeInWeights_RisesWhenTheyLeave()
+    public void WeightPlatform_SinksUnderItsSizeInWeights_RisesWhenTheyLeave()
     {
         var platform = PlatformLevel();
         Press(2, "btnRight");
@@ -106,7 +106,7 @@ public class HazardTests : GameTest
     [Theory]
     [InlineData(0)]
     [InlineData(-3)] // it halts below zero too
-    public void Job22_WeightPlatform_CountsWeightsStandingOnIt_HaltsAtAWholeHeightWhenOneLeavesWeight(int y)
+    public void WeightPlatform_CountsWeightsStandingOnIt_HaltsAtAWholeHeightWhenOneLeavesWeight(int y)
     {
         var platform = PlatformLevel(y);
         Press(2, "btnRight");
@@ -131,7 +131,7 @@ public class HazardTests : GameTest
         Assert.InRange(platform.position.y, 1.5f + y, 1.99f + y); // sinks on from there, no jump
     }
 
-    // ---- 23 wind ----
+    // ---- wind ----
 
     /// <summary>A wind blower with its blower model, draft particles and shadow; the draft meets
     /// blocks, characters and crates.</summary>
@@ -153,7 +153,7 @@ public class HazardTests : GameTest
     static PlayerMovement Player(string name) { return GameObject.Find(name).GetComponent<PlayerMovement>(); }
 
     [Fact]
-    public void Job23_Wind_PushesLightCharactersACellAtATime_AHeavyOneBlocksIt()
+    public void Wind_PushesLightCharactersACellAtATime_AHeavyOneBlocksIt()
     {
         WindManager wind = null;
         Level(() =>
@@ -180,7 +180,7 @@ public class HazardTests : GameTest
     }
 
     [Fact]
-    public void Job23_Wind_LeftAndUpsideDown_HoldsALightCharacter_NotAHeavyOne()
+    public void Wind_LeftAndUpsideDown_HoldsALightCharacter_NotAHeavyOne()
     {
         WindManager wind = null, open = null;
         Level(() =>
@@ -211,7 +211,7 @@ public class HazardTests : GameTest
         Assert.True(At("Player 1").x >= 2); // heavy: walks against it
     }
 
-    // ---- 24 laser ----
+    // ---- laser ----
 
     /// <summary>A laser body with its cannon, the beam particles on the cannon, and a shadow.</summary>
     static LaserManager Laser(float x, float y, LaserManager.Directions surface, LaserManager.Directions direction)
@@ -229,7 +229,7 @@ public class HazardTests : GameTest
     }
 
     [Fact]
-    public void Job24_Laser_SizesItsBeamToTheFirstHit_KillsOnce_ThenPassesThroughPlayers()
+    public void Laser_SizesItsBeamToTheFirstHit_KillsOnce_ThenPassesThroughPlayers()
     {
         LaserManager laser = null;
         Level(() =>
@@ -258,7 +258,7 @@ public class HazardTests : GameTest
     }
 
     [Fact]
-    public void Job24_Laser_TurnsToEachSurfaceAndDirection_NothingHitGivesThirtyUnits()
+    public void Laser_TurnsToEachSurfaceAndDirection_NothingHitGivesThirtyUnits()
     {
         LaserManager onWall = null, onFloor = null, onOtherWall = null;
         Level(() =>
@@ -285,7 +285,7 @@ public class HazardTests : GameTest
         Assert.Equal(0, onOtherWall.cannon.eulerAngles.z, 3);
     }
 
-    // ---- 25 enemy ----
+    // ---- enemy ----
 
     /// <summary>An enemy: tag and layer Enemy, a body collider, an animated model with its
     /// Head_Walking bone, and a shadow.</summary>
@@ -310,7 +310,7 @@ public class HazardTests : GameTest
     }
 
     [Fact]
-    public void Job25_Enemy_WalksTurnsBackAtAnEdge_KillsACharacterInItsWay()
+    public void Enemy_WalksTurnsBackAtAnEdge_KillsACharacterInItsWay()
     {
         EnemyMovement enemy = null;
         Level(() =>
@@ -336,7 +336,7 @@ public class HazardTests : GameTest
     }
 
     [Fact]
-    public void Job25_Enemy_TurnsBackAtAWall_AndMidStepAtAnotherEnemy()
+    public void Enemy_TurnsBackAtAWall_AndMidStepAtAnotherEnemy()
     {
         EnemyMovement first = null, second = null;
         Level(() =>
@@ -361,7 +361,7 @@ public class HazardTests : GameTest
         Assert.True(first.transform.position.x < 5.5f && second.transform.position.x > 6.5f);
     }
 
-    // ---- 26 fly ----
+    // ---- fly ----
 
     /// <summary>A fly: tag and layer Enemy, a body collider, an animated model and its Bound marker.</summary>
     static FlyMovement Fly(string name, float x, float y, float boundX, float boundY)
@@ -378,7 +378,7 @@ public class HazardTests : GameTest
     }
 
     [Fact]
-    public void Job26_Fly_MovesBetweenStartAndBound_TurningAtEachEnd_KillsACharacterInItsWay()
+    public void Fly_MovesBetweenStartAndBound_TurningAtEachEnd_KillsACharacterInItsWay()
     {
         FlyMovement fly = null;
         Level(() =>
@@ -405,7 +405,7 @@ public class HazardTests : GameTest
     }
 
     [Fact]
-    public void Job26_Fly_ABlockInItsWayTurnsItBackEarly_FacingBackwardsItNeverTurns()
+    public void Fly_ABlockInItsWayTurnsItBackEarly_FacingBackwardsItNeverTurns()
     {
         FlyMovement fly = null, backwards = null, origin = null;
         Level(() =>
@@ -434,10 +434,10 @@ public class HazardTests : GameTest
         Assert.InRange(backwards.transform.position.x, 4.5f, 5f); // it went to its Bound and back
     }
 
-    // ---- 29 shadows ----
+    // ---- shadows ----
 
     [Fact]
-    public void Job29_Shadow_SitsOnTheSurfaceBelow_FadesWithHeight_MorphAndDeathScaleIt()
+    public void Shadow_SitsOnTheSurfaceBelow_FadesWithHeight_MorphAndDeathScaleIt()
     {
         Level(() =>
         {
@@ -481,7 +481,7 @@ public class HazardTests : GameTest
     }
 
     [Fact]
-    public void Job29_Shadow_FollowsTheSurfaceBelow_NothingBelowSendsItFar_NoShadowHidesIt()
+    public void Shadow_FollowsTheSurfaceBelow_NothingBelowSendsItFar_NoShadowHidesIt()
     {
         Transform shadow = null, quiet = null;
         Level(() =>

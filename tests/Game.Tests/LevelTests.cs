@@ -7,7 +7,7 @@ using UnityEngine.SceneManagement;
 using Xunit;
 
 /// <summary>
-/// Jobs 12-16, 27 and 28: phones, switching, saving, input, morphing, the exit and death in a level
+/// Phones, switching, saving, input, morphing, the exit and death in a level
 /// built as a scene holds it, on the Unity stand-in and the AirConsole replacement.
 /// </summary>
 public class LevelTests : GameTest
@@ -88,7 +88,7 @@ public class LevelTests : GameTest
     static Color Marker(int n) { return GameObject.Find("Door").transform.Find("DoorMarker/CM" + n).GetComponent<SpriteRenderer>().color; }
 
     [Fact]
-    public void Job12_PhonesInALevel_TakeSlotsCharactersAndView0()
+    public void PhonesInALevel_TakeSlotsCharactersAndView0()
     {
         Engine.AddScene("Preload", Scenes.Preload);
         Engine.AddScene("Level 1", () => Floor(6, ("Player 3", 3), ("Player 1", 1), ("Player 2", 2)));
@@ -113,7 +113,7 @@ public class LevelTests : GameTest
     }
 
     [Fact]
-    public void Job12_PhoneLeaving_FreesItsCharacterAndASparePhoneTakesTheSlot_SetViewSentOnce()
+    public void PhoneLeaving_FreesItsCharacterAndASparePhoneTakesTheSlot_SetViewSentOnce()
     {
         var ac = Boot("Level 1", () => Floor(6, ("Player 1", 1), ("Player 2", 2), ("Player 3", 3), ("Player 4", 4)), 5);
         Assert.Equal("True view-7", (string)State(ac, 5)["spectator"] + " " + State(ac, 5)["view"]);
@@ -134,7 +134,7 @@ public class LevelTests : GameTest
     }
 
     [Fact]
-    public void Job13_Switch_MovesControlToTheNextFreeCharacter()
+    public void Switch_MovesControlToTheNextFreeCharacter()
     {
         var ac = Boot("Level 1", () => Floor(6, ("Player 1", 1), ("Player 2", 2), ("Player 3", 3)), 1);
         Press(1, "btnSwitch");
@@ -151,7 +151,7 @@ public class LevelTests : GameTest
     }
 
     [Fact]
-    public void Job13_Switch_RefusedWhileMovingUnlessWinded_AndWhenAllAreControlled()
+    public void Switch_RefusedWhileMovingUnlessWinded_AndWhenAllAreControlled()
     {
         var ac = Boot("Level 1", () => { Floor(9, ("Player 1", 1), ("Player 2", 5), ("Player 3", 7)); Wind(0); }, 2);
         Press(2, "btnRight");   // Player 2 (heavy) walks
@@ -177,7 +177,7 @@ public class LevelTests : GameTest
     }
 
     [Fact]
-    public void Job14_StoreData_CapsTheLevelAt5WithoutPremium_AndStoresTheTutorial()
+    public void StoreData_CapsTheLevelAt5WithoutPremium_AndStoresTheTutorial()
     {
         var ac = Boot("Level 1", () => Floor(6, ("Player 1", 1)), 2);
         ac.MarkPremium(2);
@@ -190,7 +190,7 @@ public class LevelTests : GameTest
     }
 
     [Fact]
-    public void Job14_AdMutesAndRestoresTheVolumes_PremiumOfferGoesToEveryPhone()
+    public void AdMutesAndRestoresTheVolumes_PremiumOfferGoesToEveryPhone()
     {
         var ac = Boot("Level 1", () => Floor(6, ("Player 1", 1)), 2);
         var manager = Camera.main.GetComponent<SwitchManager>();
@@ -212,7 +212,7 @@ public class LevelTests : GameTest
     }
 
     [Fact]
-    public void Job15_PhoneButtons_MoveAndMorphTheCharacter_OutlineFollowsThePlayer()
+    public void PhoneButtons_MoveAndMorphTheCharacter_OutlineFollowsThePlayer()
     {
         var ac = Boot("Level 1", () =>
         {
@@ -256,7 +256,7 @@ public class LevelTests : GameTest
     [InlineData("Level 3", 1, 5, "view-15")]
     [InlineData("Tutorial 02 Bridge", 1, 2, "view-15")]
     [InlineData("Tutorial 01 Jump", 12, 5, "view-5")]
-    public void Job15_MiniMenu_ShowsAnAdAndGoesToLevelSelectorOnTheLevelsPage(string level, int current, int tutorial, string group)
+    public void MiniMenu_ShowsAnAdAndGoesToLevelSelectorOnTheLevelsPage(string level, int current, int tutorial, string group)
     {
         var ac = Boot(level, () => Floor(6, ("Player 1", 1)), 1, "LevelSelector");
         LevelSelectManager.currentLevel = current;
@@ -273,7 +273,7 @@ public class LevelTests : GameTest
     }
 
     [Fact]
-    public void Job15_WithoutAirConsole_TheKeyboardDrivesTheFirstCharacter()
+    public void WithoutAirConsole_TheKeyboardDrivesTheFirstCharacter()
     {
         Engine.AddScene("Level 1", () => Floor(6, ("Player 1", 1), ("Player 2", 4)));
         Engine.LoadFirstScene();
@@ -298,7 +298,7 @@ public class LevelTests : GameTest
     }
 
     [Fact]
-    public void Job15_PeriodCommaAndR_LoadTheNextPreviousAndSameScene()
+    public void PeriodCommaAndR_LoadTheNextPreviousAndSameScene()
     {
         Engine.AddScene("Level 1", () => Floor(6, ("Player 1", 1)));
         Engine.AddScene("Level 2", () => Floor(6, ("Player 1", 1)));
@@ -324,7 +324,7 @@ public class LevelTests : GameTest
     }
 
     [Fact]
-    public void Job16_Morph_CyclesTheBodiesAndTellsThePhone()
+    public void Morph_CyclesTheBodiesAndTellsThePhone()
     {
         var ac = Boot("Level 1", () => Floor(6, ("Player 1", 1)), 1);
         Assert.Equal(new[] { "Jump" }, ActiveBodies(1));
@@ -341,7 +341,7 @@ public class LevelTests : GameTest
     }
 
     [Fact]
-    public void Job16_NoMorphWhileACharacterStandsOnTop()
+    public void NoMorphWhileACharacterStandsOnTop()
     {
         var ac = Boot("Level 1", () => { Floor(6, ("Player 1", 1)); Scenes.Character("Player 2", 1, 2); }, 1);
         Press(1, "btnMorph");
@@ -351,7 +351,7 @@ public class LevelTests : GameTest
     }
 
     [Fact]
-    public void Job27_AllAtTheDoor_StopPlayVictoryStoreAndLoadTheNextLevel()
+    public void AllAtTheDoor_StopPlayVictoryStoreAndLoadTheNextLevel()
     {
         var ac = Boot("Level 1", Scenes.Level, 2, "Level 2");
         Walk(ac, 2, "btnRight", 4);
@@ -371,7 +371,7 @@ public class LevelTests : GameTest
     }
 
     [Fact]
-    public void Job27_LeavingTheDoor_FreesTheMarkerAndTheOthersAreRecoloured()
+    public void LeavingTheDoor_FreesTheMarkerAndTheOthersAreRecoloured()
     {
         var ac = Boot("Level 1", () => Floor(6, ("Player 1", 4), ("Player 2", 5), ("Player 3", -1)), 2);
         Walk(ac, 2, "btnRight", 1);
@@ -388,7 +388,7 @@ public class LevelTests : GameTest
     [InlineData("Level 20", false, "Hero", "{}", "view-15")]
     [InlineData("Level 20", true, "LevelSelector", "{Level:{level:21}}", "view-6")]
     [InlineData("Tutorial 04 Heavy", false, "LevelSelector", "{Tutorial:{tutorial:5}}", "view-4")]
-    public void Job27_ExitDestinations(string level, bool premium, string destination, string stored, string group)
+    public void ExitDestinations(string level, bool premium, string destination, string stored, string group)
     {
         var ac = Boot(level, () => Floor(2, ("Player 1", 1)), 1, "Next", "LevelSelector", "Hero");
         if (premium) ac.MarkPremium(1);
@@ -402,7 +402,7 @@ public class LevelTests : GameTest
     }
 
     [Fact]
-    public void Job27_OnTheLastSceneNothingLoads()
+    public void OnTheLastSceneNothingLoads()
     {
         var ac = Boot("Level 1", () => Floor(2, ("Player 1", 1)), 1);
         Walk(ac, 1, "btnRight", 1);
@@ -415,7 +415,7 @@ public class LevelTests : GameTest
     }
 
     [Fact]
-    public void Job27_WithAnAltar_AltarBolaRisesAndTheLoadWaits2s()
+    public void WithAnAltar_AltarBolaRisesAndTheLoadWaits2s()
     {
         var ac = Boot("Level 1", () =>
         {
@@ -439,7 +439,7 @@ public class LevelTests : GameTest
     }
 
     [Fact]
-    public void Job28_Death_PlaysItClearsControlAndAfter07sShowsAnAdAndReloads()
+    public void Death_PlaysItClearsControlAndAfter07sShowsAnAdAndReloads()
     {
         var ac = Boot("Level 1", () => { Floor(6, ("Player 1", 1)); Spike(2, 1); }, 1);
         int ads = 0;

@@ -7,7 +7,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
-/// <summary>Jobs 1-11: boot, music and sound, fades, and the menu scenes that seat the phones.</summary>
+/// <summary>Boot, music and sound, fades, and the menu scenes that seat the phones.</summary>
 public class MenuTests : GameTest
 {
     static AirConsole Ac => AirConsole.instance;
@@ -34,10 +34,10 @@ public class MenuTests : GameTest
 
     static string Marker => GameObject.Find("You Are Here").transform.parent?.name;
 
-    // ---- one test per job ----
+    // ---- the parts at work ----
 
     [Fact]
-    public void Job1_Boot_SetsVolumesStartsSong01AndLoadsTheCover()
+    public void Boot_SetsVolumesStartsSong01AndLoadsTheCover()
     {
         AudioCheck.VolumeMusic = AudioCheck.VolumeSound = 0;
         Scenes.Register();
@@ -52,7 +52,7 @@ public class MenuTests : GameTest
     }
 
     [Fact]
-    public void Job2_OneJukebox_ASecondMusicObjectLeaves()
+    public void OneJukebox_ASecondMusicObjectLeaves()
     {
         Boot(0, ("Cover", () => Scenes.Music()));
         var first = GameObject.Find("Jukebox");
@@ -63,7 +63,7 @@ public class MenuTests : GameTest
     }
 
     [Fact]
-    public void Job3_MusicChange_FadesOutSwapsTheClipAndFadesIn()
+    public void MusicChange_FadesOutSwapsTheClipAndFadesIn()
     {
         Boot(0, ("Cover", Empty));
         Engine.Run(1.1f);
@@ -83,7 +83,7 @@ public class MenuTests : GameTest
     }
 
     [Fact]
-    public void Job4_VolumeRules_SourcesFollowTheMusicAndSoundFactors()
+    public void VolumeRules_SourcesFollowTheMusicAndSoundFactors()
     {
         Boot(0, ("Cover", Empty));
         Engine.Run(1.1f);
@@ -98,7 +98,7 @@ public class MenuTests : GameTest
     }
 
     [Fact]
-    public void Job5_ReadyAndGameEnd_RaiseAndDropVolumesAndTime()
+    public void ReadyAndGameEnd_RaiseAndDropVolumesAndTime()
     {
         Scenes.Register();
         Engine.LoadFirstScene();
@@ -117,7 +117,7 @@ public class MenuTests : GameTest
     }
 
     [Fact]
-    public void Job5_TheCoverReachedAgainAfterReady_KeepsTheVolumes()
+    public void TheCoverReachedAgainAfterReady_KeepsTheVolumes()
     {
         Scenes.Register();
         Engine.LoadFirstScene();
@@ -134,7 +134,7 @@ public class MenuTests : GameTest
     }
 
     [Fact]
-    public void Job6_SoundEffects_PrefabsByNameAndAPickedOption()
+    public void SoundEffects_PrefabsByNameAndAPickedOption()
     {
         var options = new List<AudioClip> { new AudioClip { name = "a" }, new AudioClip { name = "b" } };
         Engine.AddScene("Sounds", () =>
@@ -157,7 +157,7 @@ public class MenuTests : GameTest
     }
 
     [Fact]
-    public void Job7_Fades_FadeInThenFadeOutLoadsTheSceneByName()
+    public void Fades_FadeInThenFadeOutLoadsTheSceneByName()
     {
         Engine.AddScene("A", () => UnityEngine.Object.Instantiate(Resources.Load("CanvasFade")));
         Engine.AddScene("B", Empty);
@@ -177,7 +177,7 @@ public class MenuTests : GameTest
     }
 
     [Fact]
-    public void Job8_MainMenu_PhonesJoinAndStartLoadsTheNextScene()
+    public void MainMenu_PhonesJoinAndStartLoadsTheNextScene()
     {
         Scenes.Register();
         Engine.LoadFirstScene();
@@ -197,7 +197,7 @@ public class MenuTests : GameTest
     }
 
     [Fact]
-    public void Job9_Intro_PlaysTheTimelineThenGoesTwoScenesOn()
+    public void Intro_PlaysTheTimelineThenGoesTwoScenesOn()
     {
         LevelSelectManager.currentLevel = LevelSelectManager.tutorialLevel = 4;
         Boot(1, ("Intro", Scenes.Intro), ("Cutscene", Empty), ("Level 1", Empty));
@@ -215,7 +215,7 @@ public class MenuTests : GameTest
     }
 
     [Fact]
-    public void Job10_HeroScreen_SeatsPhonesAndSkipGoesToTheCover()
+    public void HeroScreen_SeatsPhonesAndSkipGoesToTheCover()
     {
         Boot(2, ("Hero", Scenes.Hero), ("Cover", Empty), ("Level 21", Empty));
         Engine.Run(0.2f);
@@ -229,7 +229,7 @@ public class MenuTests : GameTest
     }
 
     [Fact]
-    public void Job11_LevelSelect_AnUnlockedLevelLoadsWithItsWorldSong()
+    public void LevelSelect_AnUnlockedLevelLoadsWithItsWorldSong()
     {
         LevelSelectManager.currentLevel = 3;
         LevelSelectManager.levelGroup = "view-4";
@@ -245,10 +245,10 @@ public class MenuTests : GameTest
         Assert.Equal("World01", Jukebox.clip.name);
     }
 
-    // ---- the rules the jobs rest on ----
+    // ---- the rules they rest on ----
 
     [Fact]
-    public void Job3_SameSongIsIgnored_StopFadesOutAndStops()
+    public void SameSongIsIgnored_StopFadesOutAndStops()
     {
         Boot(0, ("Cover", Empty));
         Engine.Run(1.1f);
@@ -263,7 +263,7 @@ public class MenuTests : GameTest
     }
 
     [Fact]
-    public void Job4_ASoundSpawnedWhileMuted_IsRemoved()
+    public void ASoundSpawnedWhileMuted_IsRemoved()
     {
         Engine.AddScene("Level", Empty);
         Engine.LoadFirstScene();
@@ -274,7 +274,7 @@ public class MenuTests : GameTest
     }
 
     [Fact]
-    public void Job7_Fades_DefaultIndexAndAnIgnoredSecondRequest()
+    public void Fades_DefaultIndexAndAnIgnoredSecondRequest()
     {
         Action canvas = () => UnityEngine.Object.Instantiate(Resources.Load("CanvasFade"));
         Engine.AddScene("A", canvas);
@@ -294,7 +294,7 @@ public class MenuTests : GameTest
     }
 
     [Fact]
-    public void Job8_Slots_FourSeatedFifthSpectatorLeaverReplacedOrCleared()
+    public void Slots_FourSeatedFifthSpectatorLeaverReplacedOrCleared()
     {
         Boot(2, ("Cover", Scenes.Cover));
         Engine.Run(0.2f);
@@ -321,7 +321,7 @@ public class MenuTests : GameTest
     [InlineData("continue", 7, 5, "LevelSelector", "view-4", null)]
     [InlineData("continue", 7, 4, "LevelSelector", "view-15", null)]
     [InlineData("start", 25, 5, "Level 1", "view-15", null)]
-    public void Job8_StartOrContinue_LevelGroupFromSavedProgress(string button, int level, int tutorial, string scene, string group, string marker)
+    public void StartOrContinue_LevelGroupFromSavedProgress(string button, int level, int tutorial, string scene, string group, string marker)
     {
         Boot(1, ("Cover", Scenes.Cover), ("Level 1", Empty), ("LevelSelector", Scenes.LevelSelector));
         Ac.StorePersistentData("Level", JToken.FromObject(new { level }), "uid-1");
@@ -340,7 +340,7 @@ public class MenuTests : GameTest
     }
 
     [Fact]
-    public void Job8_SavedLevelsComeBackToTheMenu()
+    public void SavedLevelsComeBackToTheMenu()
     {
         Scenes.Register();
         Engine.LoadFirstScene();
@@ -364,7 +364,7 @@ public class MenuTests : GameTest
     }
 
     [Fact]
-    public void Job9_Outro_PhoneSkipSendsView18AndGoesBackToTheCover()
+    public void Outro_PhoneSkipSendsView18AndGoesBackToTheCover()
     {
         Boot(2, ("Cover", Empty), ("Outro", Scenes.Ending));
         SceneManager.LoadScene("Outro");
@@ -383,7 +383,7 @@ public class MenuTests : GameTest
     }
 
     [Fact]
-    public void Job9_Intro_AnyKeySkips()
+    public void Intro_AnyKeySkips()
     {
         LevelSelectManager.currentLevel = 4;
         Boot(0, ("Intro", Scenes.Intro), ("Cutscene", Empty), ("Level 1", Empty));
@@ -399,7 +399,7 @@ public class MenuTests : GameTest
     [InlineData("Hero")]
     [InlineData("LevelSelector")]
     [InlineData("Level 1")]
-    public void Job9_10_11_12_ASceneStart_LeavesAPhoneInItsSlotWhenAnEarlierOneIsFree(string scene)
+    public void ASceneStart_LeavesAPhoneInItsSlotWhenAnEarlierOneIsFree(string scene)
     {
         Boot(2, ("Cover", Scenes.Cover), ("Intro", Scenes.Intro), ("Hero", Scenes.Hero), ("LevelSelector", Scenes.LevelSelector), ("Level 1", Scenes.Level));
         Engine.Run(0.2f);
@@ -411,7 +411,7 @@ public class MenuTests : GameTest
     }
 
     [Fact]
-    public void Job10_HeroSlots_FourSeatedFifthSpectatorLeaverReplacedOrCleared()
+    public void HeroSlots_FourSeatedFifthSpectatorLeaverReplacedOrCleared()
     {
         Boot(4, ("Hero", Scenes.Hero), ("Cover", Empty));
         Engine.Run(0.2f);
@@ -433,7 +433,7 @@ public class MenuTests : GameTest
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public void Job10_Premium_GoesToLevel21(bool boughtOnTheHeroScreen)
+    public void Premium_GoesToLevel21(bool boughtOnTheHeroScreen)
     {
         Boot(1, ("Hero", Scenes.Hero), ("Cover", Empty), ("Level 21", Empty));
         if (!boughtOnTheHeroScreen) Ac.MarkPremium(1);
@@ -446,7 +446,7 @@ public class MenuTests : GameTest
     }
 
     [Fact]
-    public void Job11_LockedLevelAndUnpaidLevel21_AreRefused()
+    public void LockedLevelAndUnpaidLevel21_AreRefused()
     {
         LevelSelectManager.currentLevel = 3;
         Boot(1, ("LevelSelector", Scenes.LevelSelector), ("Level 5", Empty), ("Level 21", Empty));
@@ -463,7 +463,7 @@ public class MenuTests : GameTest
     }
 
     [Fact]
-    public void Job11_BackAndForward_StopAtView4AndView6_SkipKeepsAWorld()
+    public void BackAndForward_StopAtView4AndView6_SkipKeepsAWorld()
     {
         Boot(1, ("LevelSelector", Scenes.LevelSelector));
         Engine.Run(0.2f);
@@ -486,7 +486,7 @@ public class MenuTests : GameTest
     [Theory]
     [InlineData(1, "Tutorial 01 Jump")]
     [InlineData(3, "Tutorial 03 Push")]
-    public void Job11_Tutorial_SceneChosenByProgress(int tutorial, string scene)
+    public void Tutorial_SceneChosenByProgress(int tutorial, string scene)
     {
         LevelSelectManager.tutorialLevel = tutorial;
         Boot(1, ("LevelSelector", Scenes.LevelSelector), ("Tutorial 01 Jump", Empty), ("Tutorial 03 Push", Empty));
@@ -499,7 +499,7 @@ public class MenuTests : GameTest
     }
 
     [Fact]
-    public void Job11_AdShowMutesAndAdCompleteRestoresVolumes()
+    public void AdShowMutesAndAdCompleteRestoresVolumes()
     {
         Boot(1, ("LevelSelector", Scenes.LevelSelector));
         Engine.Run(0.2f);

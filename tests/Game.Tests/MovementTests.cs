@@ -6,7 +6,7 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// Jobs 17-21: walking and falling, jumping, bridges, pushing characters and crates, in levels built
+/// Walking and falling, jumping, bridges, pushing characters and crates, in levels built
 /// as a scene holds them and driven by phones.
 /// </summary>
 public class MovementTests : GameTest
@@ -77,7 +77,7 @@ public class MovementTests : GameTest
     }
 
     [Fact]
-    public void Job17_Walking_StepsOneCellWithAProxyOnTheTarget()
+    public void Walking_StepsOneCellWithAProxyOnTheTarget()
     {
         Level(Span(-1, 6), null, ("A", 20, 1), ("B", 1, 1));
         Press(2, "btnRight");
@@ -93,7 +93,7 @@ public class MovementTests : GameTest
     }
 
     [Fact]
-    public void Job17_Walking_AWallStopsItAndAnEdgeDropsItOntoTheGroundBelow()
+    public void Walking_AWallStopsItAndAnEdgeDropsItOntoTheGroundBelow()
     {
         Level(new[] { 1 }, () => { Scenes.Block(2, 1); Scenes.Block(0, -1); }, ("A", 20, 1), ("B", 1, 1));
         Tap(2, "btnRight");
@@ -109,7 +109,7 @@ public class MovementTests : GameTest
     }
 
     [Fact]
-    public void Job17_Walking_OffAnEdgeOverNothingItDiesBelowMinusTwo()
+    public void Walking_OffAnEdgeOverNothingItDiesBelowMinusTwo()
     {
         Level(new[] { 1 }, null, ("A", 20, 1), ("B", 1, 1));
         Tap(2, "btnRight", 0.3f);
@@ -120,7 +120,7 @@ public class MovementTests : GameTest
     }
 
     [Fact]
-    public void Job17_Walking_AProxyKeepsOthersOutOfTheCellItHolds()
+    public void Walking_AProxyKeepsOthersOutOfTheCellItHolds()
     {
         Level(Span(0, 4), null, ("A", 3, 1), ("B", 1, 1));
         Press(2, "btnRight");
@@ -133,7 +133,7 @@ public class MovementTests : GameTest
     }
 
     [Fact]
-    public void Job18_Jumping_ClimbsOntoABlockAndOntoACharacter()
+    public void Jumping_ClimbsOntoABlockAndOntoACharacter()
     {
         Level(Span(0, 4), () => { Scenes.Block(2, 1); Scenes.Block(3, 1); }, ("A", 1, 1), ("B", 3, 2));
         Tap(1, "btnRight");
@@ -144,7 +144,7 @@ public class MovementTests : GameTest
     }
 
     [Fact]
-    public void Job18_Jumping_NoClimbUpATwoHighWallOrUnderARoof()
+    public void Jumping_NoClimbUpATwoHighWallOrUnderARoof()
     {
         Level(Span(-1, 2), () => { Scenes.Block(2, 1); Scenes.Block(2, 2); Scenes.Block(-1, 1); Scenes.Block(0, 2); }, ("A", 1, 1));
         Tap(1, "btnRight");
@@ -156,7 +156,7 @@ public class MovementTests : GameTest
     }
 
     [Fact]
-    public void Job18_Jumping_LeapsAOneCellGapButIntoNothingItDies()
+    public void Jumping_LeapsAOneCellGapButIntoNothingItDies()
     {
         Level(new[] { 1, 3 }, null, ("A", 1, 1));
         Tap(1, "btnRight");
@@ -167,7 +167,7 @@ public class MovementTests : GameTest
     }
 
     [Fact]
-    public void Job19_Bridges_StretchesOverAGapAnotherWalksAcrossAndItDetachesOntoWhatLiesBelow()
+    public void Bridges_StretchesOverAGapAnotherWalksAcrossAndItDetachesOntoWhatLiesBelow()
     {
         Level(new[] { -1, 0, 1, 3, 4 }, () => Scenes.Block(2, -3), ("A", 20, 1), ("B", 0, 1), ("C", 1, 1));
         Tap(3, "btnRight");
@@ -183,7 +183,7 @@ public class MovementTests : GameTest
     }
 
     [Fact]
-    public void Job19_Bridges_NoBridgeOverAOneBlockDrop()
+    public void Bridges_NoBridgeOverAOneBlockDrop()
     {
         Level(new[] { 1 }, () => Scenes.Block(2, -1), ("A", 20, 1), ("B", 21, 1), ("C", 1, 1));
         Tap(3, "btnRight");
@@ -195,7 +195,7 @@ public class MovementTests : GameTest
     }
 
     [Fact]
-    public void Job19_Bridges_HeldWhileStoodOnThenGetsUpWhenTurnedBack()
+    public void Bridges_HeldWhileStoodOnThenGetsUpWhenTurnedBack()
     {
         Level(new[] { 0, 1, 3, 4 }, null, ("A", 20, 1), ("B", 0, 1), ("C", 1, 1));
         Tap(3, "btnRight");
@@ -212,7 +212,7 @@ public class MovementTests : GameTest
     }
 
     [Fact]
-    public void Job20_PushingCharacters_APusherPushesAPushBodyOneCell()
+    public void PushingCharacters_APusherPushesAPushBodyOneCell()
     {
         Level(Span(0, 6), () => Crate(3, 1, 2), ("A", 20, 1), ("B", 21, 1), ("C", 1, 1), ("D", 2, 1));
         Press(3, "btnMorph");
@@ -225,7 +225,7 @@ public class MovementTests : GameTest
     }
 
     [Fact]
-    public void Job20_PushingCharacters_WithAClearFrontNobodyMoves()
+    public void PushingCharacters_WithAClearFrontNobodyMoves()
     {
         Level(Span(0, 6), null, ("A", 20, 1), ("B", 21, 1), ("C", 1, 1), ("D", 2, 1));
         Press(3, "btnMorph");
@@ -242,7 +242,7 @@ public class MovementTests : GameTest
     }
 
     [Fact]
-    public void Job21_Crates_APusherMovesACrateOneTile()
+    public void Crates_APusherMovesACrateOneTile()
     {
         Level(Span(0, 6), () => Crate(3, 1), ("A", 20, 1), ("B", 21, 1), ("C", 22, 1), ("D", 2, 1));
         Tap(4, "btnRight", 1f);
@@ -251,7 +251,7 @@ public class MovementTests : GameTest
     }
 
     [Fact]
-    public void Job21_Crates_AWallOrTooFewPushersHoldIt()
+    public void Crates_AWallOrTooFewPushersHoldIt()
     {
         PushableObject light = null, heavy = null;
         Level(Span(-1, 4), () => { light = Crate(3, 1); heavy = Crate(1, 1, 2); Scenes.Block(4, 1); },
@@ -264,7 +264,7 @@ public class MovementTests : GameTest
     }
 
     [Fact]
-    public void Job21_Crates_FallsCrushingWhatItLandsOnToTheSurfaceBelow()
+    public void Crates_FallsCrushingWhatItLandsOnToTheSurfaceBelow()
     {
         Level(Span(0, 3), () => { Crate(3, 1); Scenes.Block(4, -2); },
             ("A", 20, 1), ("B", 4, -1), ("C", 22, 1), ("D", 2, 1));
@@ -275,7 +275,7 @@ public class MovementTests : GameTest
     }
 
     [Fact]
-    public void Job21_Crates_RespawnsAfterALongFallCrushingWhoStandsThere()
+    public void Crates_RespawnsAfterALongFallCrushingWhoStandsThere()
     {
         var crate = (PushableObject)null;
         Level(Span(0, 3), () => { crate = Crate(3, 1); Scenes.Block(4, -5); }, ("A", 20, 1), ("B", 21, 1), ("C", 22, 1), ("D", 2, 1));

@@ -23,7 +23,7 @@ public class UtilityTests : GameTest
     }
 
     [Fact]
-    public void Job30_Tiling_FillsTheParentsWidthWithCentredTiles()
+    public void Tiling_FillsTheParentsWidthWithCentredTiles()
     {
         Transform tiles = null, dragged = null;
         var material = new Material();
@@ -57,7 +57,7 @@ public class UtilityTests : GameTest
     }
 
     [Fact]
-    public void Job31_PlatformOffset_MovesOnlyOnItsPlatformAndThenLeaves()
+    public void PlatformOffset_MovesOnlyOnItsPlatformAndThenLeaves()
     {
         GameObject here = null, elsewhere = null;
         Play(() =>
@@ -83,7 +83,7 @@ public class UtilityTests : GameTest
     }
 
     [Fact]
-    public void Job32_RandomAnimatorOffset_GivesEachAnimatorItsOwnPhase()
+    public void RandomAnimatorOffset_GivesEachAnimatorItsOwnPhase()
     {
         Animator a = null, b = null;
         Play(() =>
@@ -101,7 +101,7 @@ public class UtilityTests : GameTest
     }
 
     [Fact]
-    public void Job33_TestGizmo_PlacesAndScalesTheMarker()
+    public void TestGizmo_PlacesAndScalesTheMarker()
     {
         GameObject gizmo = null;
         Play(() => gizmo = new GameObject("TestGizmo").AddComponent<TestGizmo>().gameObject);
@@ -114,7 +114,7 @@ public class UtilityTests : GameTest
     }
 
     [Fact]
-    public void Job34_EditorGrid_AsksForAMaterialAndDrawsNothingInPlay()
+    public void EditorGrid_AsksForAMaterialAndDrawsNothingInPlay()
     {
         var errors = new StringWriter();
         TextWriter console = System.Console.Error;
@@ -142,7 +142,7 @@ public class UtilityTests : GameTest
     }
 
     [Fact]
-    public void Job35_CameraMaths_TurnsTheShortWayAndAimsAtTheTarget()
+    public void CameraMaths_TurnsTheShortWayAndAimsAtTheTarget()
     {
         Quaternion halfway = UnityQuaternionExtensions.SlerpWithReferenceUp(
             Quaternion.Euler(0, 10, 0), Quaternion.Euler(0, 280, 0), 0.5f, Vector3.up);
@@ -159,7 +159,7 @@ public class UtilityTests : GameTest
     }
 
     [Fact]
-    public void Job36_CinemachineTrack_NamesClipsAfterTheirCamerasAndMixesEveryClip()
+    public void CinemachineTrack_NamesClipsAfterTheirCamerasAndMixesEveryClip()
     {
         CinemachineVirtualCameraBase vcam = null;
         Play(() => vcam = new GameObject("CM Door").AddComponent<CinemachineVirtualCameraBase>());
